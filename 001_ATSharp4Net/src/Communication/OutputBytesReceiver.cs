@@ -1,0 +1,47 @@
+using System;
+using System.Text;
+using System.Threading.Tasks;
+
+namespace AdbByClr.Communication {
+    public class OutputBytesReceiver: IOutputBytesReceiver {
+        private readonly IOutputLinesReceiver linesReceiver;
+        private readonly StringBuilder buffer = new StringBuilder();
+
+        public OutputBytesReceiver(IOutputLinesReceiver linesreceiver) {
+            linesReceiver = linesreceiver;
+        }
+
+        public virtual void AddOutput(byte[] data, int offset, int length) {
+            if (length == 0) {
+                return;
+            }
+            if (offset > data.Length) {
+                throw new InvalidOperationException("Offset is beyond the end of the data.");
+            }
+            string text = Constants.DefaultAdbEncoding.GetString(data, offset, length);
+            if (String.IsNullOrEmpty(text)) {
+                return;
+            }
+            buffer.Append(text);
+            for (int index = buffer.ToString().IndexOf(Environment.NewLine);
+                 index != -1 && buffer.Length != 0;
+                 index = buffer.ToString().IndexOf(Environment.NewLine)) {
+                string line = buffer.ToString(0, index);
+                buffer.Remove(0, index + 2);
+                if (!String.IsNullOrEmpty(line) || !String.IsNullOrWhiteSpace(line)) {
+                    linesReceiver.AddLine(line);
+                }
+            }
+        }
+
+        public async Task<OperationResult> CompleteAdding() {
+            return await linesReceiver.CompleteAdding();
+        }
+
+        public bool Finished {
+            get {
+                return linesReceiver.Finished;
+            }
+        }
+    }
+}

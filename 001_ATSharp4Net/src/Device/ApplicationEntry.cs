@@ -1,0 +1,5 @@
+namespace AdbByClr.Device {
+    public class ApplicationEntry {
+        public string Name    { get; set; }
+    }
+}

@@ -1,0 +1,4 @@
+namespace TotalByClr.Server.Interface
+{
+    public delegate void LogMessageCallback(LogMessageType messageType, string text);
+}

@@ -1,0 +1,11 @@
+namespace TotalByClr.Server.Interface
+{
+	public enum ExecutionVerbs
+	{
+		Unknown,
+		Open,
+		Properties,
+		Chmod,
+		Quote,
+	}
+}

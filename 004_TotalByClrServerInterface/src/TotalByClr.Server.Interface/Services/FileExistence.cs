@@ -1,0 +1,9 @@
+namespace TotalByClr.Server.Interface
+{
+	public enum FileExistence
+	{
+		NotExists = 0,
+		Exists = 1,
+		ExistsSupportsResume = 2,
+	}
+}

@@ -1,0 +1,12 @@
+namespace TotalByClr.Server.Interface
+{
+	public enum FileOperationResult
+	{
+		Ok,
+		LocalFileNotFound,
+		ReadError,
+		WriteError,
+		UserAbort,
+		NotSupported,
+	}
+}
