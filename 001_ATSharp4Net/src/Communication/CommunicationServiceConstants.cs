@@ -1,9 +1,9 @@
 namespace AdbByClr.Communication {
     public class CommunicationServiceConstants {
-        public static readonly string ConnectCommandRequestText = "CONNECT_COMMAND_REQUEST_TEXT";
-        public static readonly string StartShellCommand = "START_SHELL_COMMAND";
-        public static readonly string ExitShellCommand = "EXIT_SHELL_COMMAND";
-        public static readonly string RootShellLineTerminator = "ROOT_SHELL_LINE_TERMINATOR";
-        public static readonly string RegularShellLineTerminator = "REGULAR_SHELL_LINE_TERMINATOR";
+        public static readonly string ConnectCommandRequestText = "host:connect:{0}:{1}";
+        public static readonly string StartShellCommand = "shell:";
+        public static readonly string ExitShellCommand = "exit";
+        public static readonly string RootShellLineTerminator = "#";
+        public static readonly string RegularShellLineTerminator = "$";
     }
 }

@@ -2,6 +2,10 @@ using System.Threading.Tasks;
 
 namespace AdbByClr.Communication {
     public class InteractiveShellBytesReceiver: OutputBytesReceiver {
+        public InteractiveShellBytesReceiver()
+            : this(new InteractiveShellLinesReceiver()) {
+        }
+
         public InteractiveShellBytesReceiver(IOutputLinesReceiver linesReceiver)
             : base(linesReceiver) {
         }

@@ -22,7 +22,7 @@ namespace AdbByClr.Communication {
 
         public Task<OperationResult> CompleteAdding() {
             this.Finished = true;
-            return Task.Factory.FromResult(this.result);
+            return Task.FromResult(this.result);
         }
 
         public virtual void AddLine(string line) {

@@ -27,7 +27,7 @@ namespace AdbByClr.Communication {
                  index != -1 && buffer.Length != 0;
                  index = buffer.ToString().IndexOf(Environment.NewLine)) {
                 string line = buffer.ToString(0, index);
-                buffer.Remove(0, index + 2);
+                buffer.Remove(0, index + Environment.NewLine.Length);
                 if (!String.IsNullOrEmpty(line) || !String.IsNullOrWhiteSpace(line)) {
                     linesReceiver.AddLine(line);
                 }

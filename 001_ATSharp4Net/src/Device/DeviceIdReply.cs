@@ -5,6 +5,10 @@ using AdbByClr.Communication;
 
 namespace AdbByClr.Device {
     public class DeviceIdReply: OperationReply {
+        public DeviceIdReply(OperationResult result)
+            : base(result) {
+        }
+
         public DeviceIdReply(OperationResult result, IEnumerable<string> messages)
             : base(result, messages) {
             this.OperationResult = result;

@@ -5,6 +5,14 @@ using AdbByClr.Communication;
 
 namespace AdbByClr.Device {
     public class DeviceImageReply: OperationReply {
+        public DeviceImageReply(OperationResult result)
+            : base(result) {
+        }
+
+        public DeviceImageReply(OperationResult result, string message)
+            : base(result, message) {
+        }
+
         public DeviceImageReply(OperationResult result, IEnumerable<string> messages)
             : base(result, messages) {
             this.OperationResult = result;

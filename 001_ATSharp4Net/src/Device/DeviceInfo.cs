@@ -3,6 +3,15 @@ using System.Collections.Generic;
 
 namespace AdbByClr.Device {
     public class DeviceInfo { 
+        public static readonly string Separator = "\r\n";
+
+        public DeviceInfo(string serialNumber, string state) {
+            SetSerialNumber(serialNumber);
+            State = ParseState(state);
+            SetProperties(new Dictionary<string, string>());
+            SetEnvironmentVariables(new Dictionary<string, string>());
+        }
+
         public string DeviceId                                                     { get; set; }
         public string SerialNumber                                                 { get; private set; }
         private void SetSerialNumber(string value) {

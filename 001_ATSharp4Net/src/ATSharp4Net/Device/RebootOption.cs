@@ -8,5 +8,8 @@ namespace AdbByClr.Device
         Download = 3,
         HotReboot = 4,
         PowerOff = 5,
+        SafeMode = 6,
+        Sideload = 7,
+        SideloadAutoReboot = 8,
     }
 }

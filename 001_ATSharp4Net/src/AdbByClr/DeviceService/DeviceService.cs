@@ -66,7 +66,7 @@ namespace AdbByClr.Device
                 string[] deviceInfoStrings = response.Split(new[] { "\n", DeviceInfo.Separator }, StringSplitOptions.RemoveEmptyEntries);
 
                 IEnumerable<Task<DeviceInfo>> taskCollection = deviceInfoStrings.Select(this.GetDeviceInfoAsync);
-                DeviceInfo[] devices = await TaskEx.WhenAll(taskCollection);
+                DeviceInfo[] devices = await Task.WhenAll(taskCollection);
                 return devices;
             }
             finally
@@ -464,6 +464,15 @@ namespace AdbByClr.Device
                         break;
                     case RebootOption.PowerOff:
                         command = DeviceServiceConstants.PowerOffCommand;
+                        break;
+                    case RebootOption.SafeMode:
+                        command = DeviceServiceConstants.RebootToSafeModeCommand;
+                        break;
+                    case RebootOption.Sideload:
+                        command = DeviceServiceConstants.RebootToSideloadCommand;
+                        break;
+                    case RebootOption.SideloadAutoReboot:
+                        command = DeviceServiceConstants.RebootToSideloadAutoRebootCommand;
                         break;
                     case RebootOption.None:
                     default:

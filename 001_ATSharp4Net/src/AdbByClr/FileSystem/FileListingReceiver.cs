@@ -24,14 +24,21 @@ namespace AdbByClr.FileSystem
 
         public void AddLine(string line)
         {
-            Task t = Task.Factory.StartNew ( () =>  this.fileEntries.Add (parser.Parse ( line)), this.cancellationToken);
+            Task t = Task.Factory.StartNew ( () => this.AddParsed ( line), this.cancellationToken);
             parseTasks.Add (t);
         }
 
         public void AddLines(IEnumerable<string> lines)
         {
-            var tasks = lines.Select(x => Task.Factory.StartNew( () => this.fileEntries.Add ( parser.Parse ( x)), this.cancellationToken));
+            var tasks = lines.Select(x => Task.Factory.StartNew( () => this.AddParsed ( x), this.cancellationToken));
             parseTasks.AddRange(tasks);
+        }
+
+        void AddParsed ( string line)
+        {
+            FileEntry entry;
+            if (parser.TryParseFileEntry ( line, out entry))
+                this.fileEntries.Add ( entry);
         }
 
         public bool Finished { get { return false; } }
@@ -39,7 +46,7 @@ namespace AdbByClr.FileSystem
         public async Task<OperationResult> CompleteAdding ()
         {
             if( parseTasks.Count > 0)
-                await Task.Factory.WhenAll(parseTasks.ToArray());
+                await Task.WhenAll(parseTasks.ToArray());
             fileEntries.CompleteAdding();
             return cancellationToken.IsCancellationRequested ? OperationResult.Canceled : OperationResult.Success;
         }

@@ -74,16 +74,16 @@ namespace AdbByClr.FileSystem
             try
             {
                 await this.syncFileOperationsSupportService.PrepareChannelForSyncAsync(channel, deviceInfo);
-                uint mode = FileTypeModeHelper.GetMode(FileType.File) | new FilePermissions(FilePermissionsMode.OwnerRead | FilePermissionsMode.OwnerWrite | FilePermissionsMode.OwnerExecute | FilePermissionsMode.GroupRead | FilePermissionsMode.GroupWrite | FilePermissionsMode.GroupExecute | FilePermissionsMode.OthersRead | FilePermissionsMode.OthersWrite | FilePermissionsMode.OthersExecute).ToUInt();
+                uint mode = FileTypeModeHelper.GetMode(FileType.File) | new FilePermissions(FilePermissionsMode.ReadWriteExecuteUser | FilePermissionsMode.ReadWriteExecuteGroup | FilePermissionsMode.ReadWriteExecuteOther).ToUInt();
                 await this.syncFileOperationsSupportService.SendPushFileRequestAsync(channel, folderPath, mode);
                 var request = FileSystemService.MakeWrappedData(Constants.DoneCommandBytes, 0);
                 await channel.WriteAsync(request);
                 AdbReply reply = await this.syncFileOperationsSupportService.ReadSyncAdbReplyAsync(channel);
-                if (reply.Fail && reply.Message.IndexOf("SUCCESS: ", StringComparison.OrdinalIgnoreCase) != -1)
+                if (reply.Fail && reply.Message.IndexOf("Is a directory", StringComparison.OrdinalIgnoreCase) != -1)
                 {
                     return OperationResult.Success;
                 }
-                else if (reply.Fail && reply.Message.IndexOf("Failure: ", StringComparison.OrdinalIgnoreCase) != -1)
+                else if (reply.Fail && reply.Message.IndexOf(FileSystemConstants.FileExistsReplyText, StringComparison.OrdinalIgnoreCase) != -1)
                 {
                     return new OperationReply(OperationResult.Failed, "No file after send");
                 }

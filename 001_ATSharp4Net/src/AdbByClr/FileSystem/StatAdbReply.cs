@@ -3,7 +3,6 @@ namespace AdbByClr.FileSystem
     using System.Linq;
 
     using AdbByClr.Communication;
-    using AdbByClr.Contracts;
 
     public class StatAdbReply : AdbReply
     {

@@ -1,10 +1,21 @@
 namespace AdbByClr.FileSystem
 {
+    using System.Collections.Generic;
+
     using AdbByClr.Communication;
-    using AdbByClr.Contracts;
 
     public class StatOperationReply : OperationReply
     {
+        public StatOperationReply(OperationResult result)
+            : base(result)
+        {
+        }
+
+        public StatOperationReply(OperationResult result, IEnumerable<string> messages)
+            : base(result, messages)
+        {
+        }
+
         private long size;
 
         public long Size

@@ -4,7 +4,6 @@ namespace AdbByClr.Sync
     using System.Linq;
 
     using AdbByClr.Communication;
-    using AdbByClr.Contracts;
 
     public class SyncAdbReply : AdbReply
     {

@@ -26,7 +26,7 @@ namespace AdbByClr.Communication
 
         private readonly ISocket socket;
 
-        private static readonly string PageHostString = "host:";
+        private static readonly string PageHostString = "host:transport:";
         #region IAdbChannel implementation
 
         public async Task<AdbReply> SetDeviceAsync(DeviceInfo deviceInfo)
@@ -223,7 +223,7 @@ namespace AdbByClr.Communication
         {
             byte[] data = new byte[0];
             command = string.Format(
-                "{0:X4}",
+                "{0}\n",
                 command);
 
             try

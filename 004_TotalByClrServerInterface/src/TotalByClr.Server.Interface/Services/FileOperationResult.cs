@@ -8,5 +8,6 @@ namespace TotalByClr.Server.Interface
 		WriteError,
 		UserAbort,
 		NotSupported,
+		Exists,
 	}
 }

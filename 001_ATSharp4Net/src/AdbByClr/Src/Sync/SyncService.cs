@@ -7,9 +7,7 @@ namespace AdbByClr.Sync
     using System.Threading.Tasks;
     using AdbByClr.Communication;
     using AdbByClr.Device;
-    using AdbByClr.Extensions;
-    using FileSystem;
-    using Microsoft.Runtime.CompilerServices;
+    using AdbByClr.FileSystem;
 
     [Export(typeof (ISyncService))]
     [Export(typeof(ISyncFileOperationsSupportService))]
@@ -54,7 +52,7 @@ namespace AdbByClr.Sync
                 await this.PrepareChannelForSyncAsync(adbChannel, deviceInfo);
 
                 // create SendFile command
-                uint fileMode = FileTypeModeHelper.GetMode(FileType.File) | new FilePermissions(FilePermissionsMode.AllPermissionsForAll).ToUInt();
+                uint fileMode = FileTypeModeHelper.GetMode(FileType.File) | new FilePermissions(FilePermissionsMode.ReadWriteExecuteUser | FilePermissionsMode.ReadWriteExecuteGroup | FilePermissionsMode.ReadWriteExecuteOther).ToUInt();
                 byte[] requestBytes = SyncService.CreateSendFileCommand(remotePath, fileMode);
                 await adbChannel.WriteAsync(requestBytes);
 

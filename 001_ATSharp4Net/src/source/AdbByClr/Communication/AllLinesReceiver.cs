@@ -49,7 +49,7 @@ namespace AdbByClr.Communication
         /// </returns>
         public Task<OperationResult> CompleteAdding()
         {
-            return Task.Factory.FromResult(this.result);
+            return Task.FromResult(this.result);
         }
 
         /// <summary>
