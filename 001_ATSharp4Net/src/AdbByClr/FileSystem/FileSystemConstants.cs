@@ -24,7 +24,7 @@ namespace AdbByClr.FileSystem
 
         public static readonly string CopyCommand = "cp -p -f \"{0}\" \"{1}\"";
 
-        public static readonly string GetFileEntrySizeCommand = "du \"{0}\" | cut -f 1";
+        public static readonly string GetFileEntrySizeCommand = "du -s \"{0}\"";
 
         public static readonly string FileExistsReplyText = "File exists";
         

@@ -1,0 +1,115 @@
+namespace TotalAndDroid.Tests
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Diagnostics;
+    using System.IO;
+    using System.Net;
+    using System.Net.Sockets;
+    using Xunit;
+
+    [CollectionDefinition("device")]
+    public class DeviceCollection : ICollectionFixture<DeviceFixture>
+    {
+    }
+
+    /// <summary>
+    /// Starts the adb server (if none runs), the device stand-in on a free port with a temporary data folder,
+    /// and connects the two; stops what it started.
+    /// </summary>
+    public class DeviceFixture : IDisposable
+    {
+        private readonly List<Process> devices = new List<Process>();
+        private readonly List<string> dataDirs = new List<string>();
+        private readonly bool startedServer;
+
+        public DeviceFixture()
+        {
+            this.RepositoryRoot = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(this.RepositoryRoot, "TotalAndDroid.sln")))
+            {
+                this.RepositoryRoot = Path.GetDirectoryName(this.RepositoryRoot.TrimEnd(Path.DirectorySeparatorChar));
+            }
+
+            this.startedServer = !IsListening(5037);
+            if (this.startedServer)
+            {
+                Adb("start-server");
+            }
+
+            string dataDir;
+            this.Port = this.StartDevice(out dataDir);
+            this.DataDir = dataDir;
+            this.Serial = "127.0.0.1:" + this.Port;
+            Adb("connect " + this.Serial);
+            Adb("-s " + this.Serial + " wait-for-device");
+        }
+
+        public string RepositoryRoot { get; private set; }
+
+        public int Port { get; private set; }
+
+        public string Serial { get; private set; }
+
+        public string DataDir { get; private set; }
+
+        /// <summary>
+        /// Starts one more device stand-in, not connected to the adb server, and returns its port.
+        /// </summary>
+        public int StartDevice(out string dataDir)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            dataDir = Path.Combine(Path.GetTempPath(), "androiddevice-" + port);
+            string exe = Path.Combine(this.RepositoryRoot, "stubs", "AndroidDevice", "bin", "Debug", "net48", "AndroidDevice.exe");
+            var device = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" {1} \"{2}\"", exe, port, dataDir)) { UseShellExecute = false, RedirectStandardOutput = true });
+            this.devices.Add(device);
+            this.dataDirs.Add(dataDir);
+            device.StandardOutput.ReadLine(); // "listening on ..."
+            return port;
+        }
+
+        public static string Adb(string arguments)
+        {
+            var adb = Process.Start(new ProcessStartInfo("adb", arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            string output = adb.StandardOutput.ReadToEnd() + adb.StandardError.ReadToEnd();
+            adb.WaitForExit();
+            return output;
+        }
+
+        public void Dispose()
+        {
+            Adb("disconnect");
+            foreach (var device in this.devices)
+            {
+                device.Kill();
+                device.WaitForExit();
+            }
+
+            this.dataDirs.ForEach(dir => Directory.Delete(dir, true));
+
+            if (this.startedServer)
+            {
+                Adb("kill-server");
+            }
+        }
+
+        private static bool IsListening(int port)
+        {
+            try
+            {
+                using (var client = new TcpClient())
+                {
+                    client.Connect(IPAddress.Loopback, port);
+                    return true;
+                }
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+    }
+}
