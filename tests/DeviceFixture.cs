@@ -81,7 +81,7 @@ namespace TotalAndDroid.Tests
 
         public void Dispose()
         {
-            Adb("disconnect");
+            Adb("disconnect " + this.Serial);
             foreach (var device in this.devices)
             {
                 device.Kill();
