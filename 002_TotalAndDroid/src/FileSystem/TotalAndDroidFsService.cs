@@ -325,7 +325,7 @@ namespace TotalAndDroid.FileSystem
             if (logger != null)
             {
                 logger.LogCallback = logMessageCallback;
-                logger.CurrentLogLevel = LogLevel.Debug;
+                logger.CurrentLogLevel = LogLevel.Verbose;
             }
 
             VersionService.CheckForNewVersionAsync();
@@ -391,7 +391,7 @@ namespace TotalAndDroid.FileSystem
                 }
             }
 
-            if (device.State != DeviceState.Device && device.State != DeviceState.Recovery)
+            if (device.State != DeviceState.Online && device.State != DeviceState.Recovery)
             {
                 return new NetFileSystemInfo[] { new NetFileInfo(string.Format("Device is {0}", device.State)) };
             }
@@ -494,13 +494,13 @@ namespace TotalAndDroid.FileSystem
                 }
 
                 var r = this.FileSystemService.MakeDirectory(device, devicePath).Result;
-                if (r.IsSuccess || r.Is(OperationResult.FileExists))
+                if (r.IsSuccess || r.Is(OperationResult.Exists))
                 {
                     return true;
                 }
                 else
                 {
-                    this.logMessageCallback(LogMessageType.Error, string.Format("Unable to create directory '{0}'. Reason: {1}.", path, r.Message));
+                    this.logMessageCallback(LogMessageType.ImportantError, string.Format("Unable to create directory '{0}'. Reason: {1}.", path, r.Message));
                 }
             }
 
@@ -533,7 +533,7 @@ namespace TotalAndDroid.FileSystem
                 {
                     if (r.Is(OperationResult.Failed))
                     {
-                        this.logMessageCallback(LogMessageType.Error, string.Format("Unable to remove directory '{0}'. Reason: {1}.", path.Replace('\'', '\''), r.Message));
+                        this.logMessageCallback(LogMessageType.ImportantError, string.Format("Unable to remove directory '{0}'. Reason: {1}.", path.Replace('\'', '\''), r.Message));
                     }
                 }
             }
@@ -567,7 +567,7 @@ namespace TotalAndDroid.FileSystem
                 {
                     if (r.Is(OperationResult.Failed))
                     {
-                        this.logMessageCallback(LogMessageType.Error, string.Format("Unable to remove file '{0}'. Reason: {1}.", path.Replace('\'', '\''), r.Message));
+                        this.logMessageCallback(LogMessageType.ImportantError, string.Format("Unable to remove file '{0}'. Reason: {1}.", path.Replace('\'', '\''), r.Message));
                     }
                 }
             }
@@ -595,14 +595,14 @@ namespace TotalAndDroid.FileSystem
                 var r = this.FileSystemService.Exists(device, devicePath);
                 var reply = r.Result;
 
-                if (reply.Is(OperationResult.FileExists))
+                if (reply.Is(OperationResult.Exists))
                 {
                     return FileExistence.Exists;
                 }
 
                 if (reply.Is(OperationResult.Failed))
                 {
-                    this.logMessageCallback(LogMessageType.Error, string.Format("Unable to check existence for '{0}'. Reason: {1}.", devicePath, reply.Message));
+                    this.logMessageCallback(LogMessageType.ImportantError, string.Format("Unable to check existence for '{0}'. Reason: {1}.", devicePath, reply.Message));
                 }
             }
 
@@ -623,7 +623,7 @@ namespace TotalAndDroid.FileSystem
         {
             if (!File.Exists(localPath))
             {
-                return FileOperationResult.NoSuchFile;
+                return FileOperationResult.LocalFileNotFound;
             }
 
             var fileInfo = new FileInfo(localPath);
@@ -634,7 +634,7 @@ namespace TotalAndDroid.FileSystem
                 var devicePath = this.GetDevicePath(remotePath);
                 if (this.IsBadPath(devicePath, remotePath))
                 {
-                    return FileOperationResult.AccessDenied;
+                    return FileOperationResult.WriteError;
                 }
 
                 var cancellationTokenSource = new CancellationTokenSource();
@@ -642,13 +642,13 @@ namespace TotalAndDroid.FileSystem
                 var reply = this.SyncService.PushFile(device, localPath, devicePath, cancellationTokenSource.Token, syncMonitor).Result;
                 if (!reply.IsSuccess)
                 {
-                    this.logMessageCallback(LogMessageType.Error, reply.Message);
+                    this.logMessageCallback(LogMessageType.ImportantError, reply.Message);
                 }
 
                 return ConvertToPluginResult(reply.SyncOperationResult);
             }
 
-            return FileOperationResult.Error;
+            return FileOperationResult.ReadError;
         }
 
         /// <summary>
@@ -671,7 +671,7 @@ namespace TotalAndDroid.FileSystem
                 var devicePath = this.GetDevicePath(remotePath);
                 if (devicePath.StartsWith(DeviceLogPath, StringComparison.OrdinalIgnoreCase))
                 {
-                    var result = this.DeviceService.GetLogcatAsync(device, LogcatPriority.None);
+                    var result = this.DeviceService.GetLogcatAsync(device, LogcatPriority.Verbose);
                     result.Wait(30000);
                     IEnumerable<string> ls;
                     if (result.IsCompleted)
@@ -684,7 +684,7 @@ namespace TotalAndDroid.FileSystem
                     }
 
                     File.WriteAllLines(localPath, ls);
-                    return FileOperationResult.OK;
+                    return FileOperationResult.Ok;
                 }
                 else if (devicePath.StartsWith(KernelLogPath, StringComparison.OrdinalIgnoreCase))
                 {
@@ -701,7 +701,7 @@ namespace TotalAndDroid.FileSystem
                     }
 
                     File.WriteAllLines(localPath, ls);
-                    return FileOperationResult.OK;
+                    return FileOperationResult.Ok;
                 }
                 else if (devicePath.StartsWith(ScreenShotPath, StringComparison.OrdinalIgnoreCase))
                 {
@@ -712,13 +712,13 @@ namespace TotalAndDroid.FileSystem
                     if (result.IsCompleted && result.Result.IsSuccess)
                     {
                         this.SaveRawImage(localPath, result.Result);
-                        return FileOperationResult.OK;
+                        return FileOperationResult.Ok;
                     }
                     else
                     {
                         var data = string.Empty;
-                        this.requestCallback(RequestType.MsgOk, "TotalAndDroid", "Failed to get image form device. Please retry.", ref data, 10);
-                        return FileOperationResult.Error;
+                        this.requestCallback(RequestType.MessageOk, "TotalAndDroid", "Failed to get image form device. Please retry.", ref data, 10);
+                        return FileOperationResult.ReadError;
                     }
                 }
                 else if (devicePath.StartsWith(BugReportPath, StringComparison.OrdinalIgnoreCase))
@@ -736,17 +736,17 @@ namespace TotalAndDroid.FileSystem
                     }
 
                     File.WriteAllLines(localPath, ls);
-                    return FileOperationResult.OK;
+                    return FileOperationResult.Ok;
                 }
                 else if (remotePath.StartsWith(@"\" + this.UpgradeItem, StringComparison.OrdinalIgnoreCase))
                 {
                     File.WriteAllText(localPath, string.Concat("New release:", this.VersionService.NewVersion, Environment.NewLine, this.VersionService.NewVersionDescriptions));
-                    return FileOperationResult.OK;
+                    return FileOperationResult.Ok;
                 }
 
                 if (this.IsBadPath(devicePath, remotePath))
                 {
-                    return FileOperationResult.AccessDenied;
+                    return FileOperationResult.WriteError;
                 }
 
                 var fileEntry = this.FileSystemService.GetFileEntryAsync(device, devicePath).Result;
@@ -769,7 +769,7 @@ namespace TotalAndDroid.FileSystem
 
                 if (!reply.IsSuccess)
                 {
-                    this.logMessageCallback(LogMessageType.Error, reply.Message);
+                    this.logMessageCallback(LogMessageType.ImportantError, reply.Message);
                     try
                     {
                         if (File.Exists(localPath))
@@ -779,26 +779,26 @@ namespace TotalAndDroid.FileSystem
                     }
                     catch (Exception exception)
                     {
-                        this.logMessageCallback(LogMessageType.Error, string.Format("Unable to remove file '{0}'. Reason: {1}.", localPath, exception.ToString()));
+                        this.logMessageCallback(LogMessageType.ImportantError, string.Format("Unable to remove file '{0}'. Reason: {1}.", localPath, exception.ToString()));
                     }
                 }
 
                 var operationResult = this.ConvertToPluginResult(reply.SyncOperationResult);
 
-                if (deleteOnSuccess && operationResult == FileOperationResult.OK)
+                if (deleteOnSuccess && operationResult == FileOperationResult.Ok)
                 {
                     var removeResult = this.FileSystemService.RemoveFile(device, devicePath).Result;
                     if (removeResult.Is(OperationResult.Failed))
                     {
-                        this.logMessageCallback(LogMessageType.Error, string.Format("Unable to remove file. Reason: {0} .", removeResult.Message));
-                        return FileOperationResult.Error;
+                        this.logMessageCallback(LogMessageType.ImportantError, string.Format("Unable to remove file. Reason: {0} .", removeResult.Message));
+                        return FileOperationResult.ReadError;
                     }
                 }
 
                 return operationResult;
             }
 
-            return FileOperationResult.Error;
+            return FileOperationResult.ReadError;
         }
 
         /// <summary>
@@ -813,7 +813,7 @@ namespace TotalAndDroid.FileSystem
                 return;
             }
 
-            var image = new Bitmap((int)reply.Width, (int)reply.Height, PixelFormat.Format16bppRgb565);
+            var image = new Bitmap((int)reply.Width, (int)reply.Height, PixelFormat.Format32bppArgb);
             try
             {
                 var data = image.LockBits(
@@ -821,7 +821,15 @@ namespace TotalAndDroid.FileSystem
                     ImageLockMode.WriteOnly,
                     image.PixelFormat);
 
-                Marshal.Copy(reply.Image, 0, data.Scan0, reply.Image.Length);
+                // RGB565 pixels of the device, widened to ARGB.
+                var pixels = new int[reply.Image.Length / 2];
+                for (var i = 0; i < pixels.Length; i++)
+                {
+                    var p = reply.Image[2 * i] | (reply.Image[(2 * i) + 1] << 8);
+                    pixels[i] = unchecked((int)0xFF000000) | (((p >> 11) * 255 / 31) << 16) | ((((p >> 5) & 63) * 255 / 63) << 8) | ((p & 31) * 255 / 31);
+                }
+
+                Marshal.Copy(pixels, 0, data.Scan0, pixels.Length);
                 image.UnlockBits(data);
                 image.Save(localPath);
             }
@@ -851,7 +859,7 @@ namespace TotalAndDroid.FileSystem
                 {
                     if (this.IsPCRootPath(sourcePath) || this.IsPCRootPath(targetPath) || string.IsNullOrEmpty(targetPath) || string.IsNullOrWhiteSpace(targetPath) || sourceDevice.DeviceId == "-")
                     {
-                        return FileOperationResult.NotImplemented;
+                        return FileOperationResult.NotSupported;
                     }
 
                     if (Properties.Settings.Default.DeviceNames == null)
@@ -870,7 +878,7 @@ namespace TotalAndDroid.FileSystem
 
                     this.serialNumberToDevice.Remove(sourcePath);
                     this.serialNumberToDevice[targetPath] = sourceDevice;
-                    return FileOperationResult.OK;
+                    return FileOperationResult.Ok;
                 }
 
                 var targetSerialNumber = this.GetSerialNumber(targetPath);
@@ -881,13 +889,13 @@ namespace TotalAndDroid.FileSystem
                     var result = this.GetFile(sourcePath, tempFile, FileMode.Create, remoteFileSystemInfo);
                     try
                     {
-                        if (result == FileOperationResult.OK)
+                        if (result == FileOperationResult.Ok)
                         {
                             result = this.PutFile(tempFile, targetPath, fileMode, FileExistenceHint.None);
-                            if (result == FileOperationResult.OK)
+                            if (result == FileOperationResult.Ok)
                             {
                                 this.DeleteFile(sourcePath);
-                                return FileOperationResult.OK;
+                                return FileOperationResult.Ok;
                             }
                         }
                     }
@@ -909,18 +917,18 @@ namespace TotalAndDroid.FileSystem
                 var targetDevicePath = this.GetDevicePath(targetPath);
                 if (this.IsBadPath(sourceDevicePath, sourcePath) || this.IsBadPath(targetDevicePath, targetPath))
                 {
-                    return FileOperationResult.AccessDenied;
+                    return FileOperationResult.WriteError;
                 }
 
                 var r = this.FileSystemService.Move(sourceDevice, sourceDevicePath, targetDevicePath).Result;
                 if (!r.Is(OperationResult.Success))
                 {
-                    this.logMessageCallback(LogMessageType.Error, string.Format("Unable to move '{0}' to '{1}'. Reason: {2}.", sourceDevicePath, targetDevicePath, r.Message));
-                    return FileOperationResult.NotImplemented;
+                    this.logMessageCallback(LogMessageType.ImportantError, string.Format("Unable to move '{0}' to '{1}'. Reason: {2}.", sourceDevicePath, targetDevicePath, r.Message));
+                    return FileOperationResult.NotSupported;
                 }
             }
 
-            return FileOperationResult.OK;
+            return FileOperationResult.Ok;
         }
 
         /// <summary>
@@ -934,7 +942,7 @@ namespace TotalAndDroid.FileSystem
             }
             catch (Exception e)
             {
-                this.logMessageCallback(LogMessageType.Error, "SaveSettings() " + e.ToString());
+                this.logMessageCallback(LogMessageType.ImportantError, "SaveSettings() " + e.ToString());
             }
         }
 
@@ -976,10 +984,10 @@ namespace TotalAndDroid.FileSystem
                     var result = this.GetFile(sourcePath, tempFile, FileMode.Create, remoteFileSystemInfo);
                     try
                     {
-                        if (result == FileOperationResult.OK)
+                        if (result == FileOperationResult.Ok)
                         {
                             result = this.PutFile(tempFile, targetPath, fileMode, FileExistenceHint.None);
-                            return FileOperationResult.OK;
+                            return result;
                         }
                     }
                     finally
@@ -1000,18 +1008,18 @@ namespace TotalAndDroid.FileSystem
                 var targetDevicePath = this.GetDevicePath(targetPath);
                 if (this.IsBadPath(sourceDevicePath, sourcePath) || this.IsBadPath(targetDevicePath, targetPath))
                 {
-                    return FileOperationResult.AccessDenied;
+                    return FileOperationResult.WriteError;
                 }
 
                 var r = this.FileSystemService.Copy(sourceDevice, sourceDevicePath, targetDevicePath).Result;
                 if (!r.Is(OperationResult.Success))
                 {
-                    this.logMessageCallback(LogMessageType.Error, string.Format("Unable to copy '{0}' to '{1}'. Reason: {2}.", sourceDevicePath, targetDevicePath, r.Message));
-                    return FileOperationResult.NotImplemented;
+                    this.logMessageCallback(LogMessageType.ImportantError, string.Format("Unable to copy '{0}' to '{1}'. Reason: {2}.", sourceDevicePath, targetDevicePath, r.Message));
+                    return FileOperationResult.NotSupported;
                 }
             }
 
-            return FileOperationResult.OK;
+            return FileOperationResult.Ok;
         }
 
         /// <summary>
@@ -1028,7 +1036,7 @@ namespace TotalAndDroid.FileSystem
         {
             if (string.IsNullOrEmpty(path))
             {
-                return ExecutionResult.Yourself;
+                return ExecutionResult.ExecuteLocally;
             }
 
             var devicePath = this.GetDevicePath(path);
@@ -1043,16 +1051,16 @@ namespace TotalAndDroid.FileSystem
                 }
 
                 path = @"\";
-                return ExecutionResult.Symlink;
+                return ExecutionResult.SymbolicLink;
             }
 
             if (executionVerb == ExecutionVerbs.Quote && args.Equals(this.DeleteMenuCommand, StringComparison.OrdinalIgnoreCase))
             {
                 path = this.ShowQuerySelectItemDialog(owner, path);
-                return ExecutionResult.Symlink;
+                return ExecutionResult.SymbolicLink;
             }
 
-            if (executionVerb == ExecutionVerbs.Quote && !IsRootDirectory(path) && !this.IsBadPath(path, devicePath))
+            if (executionVerb == ExecutionVerbs.Quote && !IsRootDirectory(path) && !this.IsBadPath(devicePath, path))
             {
                 this.ExecuteCustomShellCommand(path, args);
                 return ExecutionResult.Ok;
@@ -1062,50 +1070,50 @@ namespace TotalAndDroid.FileSystem
             {
                 this.VersionService.DownloadNewVersion();
                 path = @"\";
-                return ExecutionResult.Symlink;
+                return ExecutionResult.SymbolicLink;
             }
 
             if (executionVerb == ExecutionVerbs.Open && this.IsInstallAppPath(path))
             {
                 this.InstallApplication(path, owner);
-                path = Path.GetDirectoryName(path);
-                return ExecutionResult.Symlink;
+                path = Path.GetDirectoryName(path.Replace('\\', Path.DirectorySeparatorChar)).Replace(Path.DirectorySeparatorChar, '\\');
+                return ExecutionResult.SymbolicLink;
             }
 
             if (executionVerb == ExecutionVerbs.Open && this.IsApplicationsPath(devicePath))
             {
                 this.UninstallApplication(path, owner);
-                path = Path.GetDirectoryName(path);
-                return ExecutionResult.Symlink;
+                path = Path.GetDirectoryName(path.Replace('\\', Path.DirectorySeparatorChar)).Replace(Path.DirectorySeparatorChar, '\\');
+                return ExecutionResult.SymbolicLink;
             }
 
             if (executionVerb == ExecutionVerbs.Open && this.IsNoFilesPath(devicePath))
             {
                 path = @"\";
-                return ExecutionResult.Symlink;
+                return ExecutionResult.SymbolicLink;
             }
 
             if (executionVerb == ExecutionVerbs.Open && this.IsRecycleBin(devicePath))
             {
-                path = Path.GetDirectoryName(path);
-                return ExecutionResult.Symlink;
+                path = Path.GetDirectoryName(path.Replace('\\', Path.DirectorySeparatorChar)).Replace(Path.DirectorySeparatorChar, '\\');
+                return ExecutionResult.SymbolicLink;
             }
 
             if (executionVerb == ExecutionVerbs.Open && this.IsRebootPath(devicePath))
             {
                 var serialNumber = this.GetSerialNumber(path);
                 var response = string.Empty;
-                var confirmed = this.requestCallback(RequestType.MsgYesNo, "TotalAndDroid", string.Format("Reboot {0}?", serialNumber), ref response, 400);
+                var confirmed = this.requestCallback(RequestType.MessageYesNo, "TotalAndDroid", string.Format("Reboot {0}?", serialNumber), ref response, 400);
                 if (confirmed)
                 {
                     DeviceInfo device;
                     if (this.serialNumberToDevice.TryGetValue(serialNumber, out device))
                     {
-                        this.DeviceService.RebootAsync(device, RebootOption.Normal);
+                        this.DeviceService.RebootAsync(device, RebootOption.None);
                     }
 
                     path = @"\";
-                    return ExecutionResult.Symlink;
+                    return ExecutionResult.SymbolicLink;
                 }
 
                 return ExecutionResult.Ok;
@@ -1115,7 +1123,7 @@ namespace TotalAndDroid.FileSystem
             {
                 var serialNumber = this.GetSerialNumber(path);
                 var imageName = string.Empty;
-                var confirmed = this.requestCallback(RequestType.MsgYesNo, "TotalAndDroid", string.Format("Reboot safe mode '{0}'?", serialNumber), ref imageName, 400);
+                var confirmed = this.requestCallback(RequestType.MessageYesNo, "TotalAndDroid", string.Format("Reboot safe mode '{0}'?", serialNumber), ref imageName, 400);
                 if (confirmed)
                 {
                     DeviceInfo device;
@@ -1125,7 +1133,7 @@ namespace TotalAndDroid.FileSystem
                     }
 
                     path = @"\";
-                    return ExecutionResult.Symlink;
+                    return ExecutionResult.SymbolicLink;
                 }
 
                 return ExecutionResult.Ok;
@@ -1135,7 +1143,7 @@ namespace TotalAndDroid.FileSystem
             {
                 var serialNumber = this.GetSerialNumber(path);
                 var imageName = string.Empty;
-                var confirmed = this.requestCallback(RequestType.MsgYesNo, "TotalAndDroid", string.Format("Reboot into recovery '{0}'?", serialNumber), ref imageName, 400);
+                var confirmed = this.requestCallback(RequestType.MessageYesNo, "TotalAndDroid", string.Format("Reboot into recovery '{0}'?", serialNumber), ref imageName, 400);
                 if (confirmed)
                 {
                     DeviceInfo device;
@@ -1145,7 +1153,7 @@ namespace TotalAndDroid.FileSystem
                     }
 
                     path = @"\";
-                    return ExecutionResult.Symlink;
+                    return ExecutionResult.SymbolicLink;
                 }
 
                 return ExecutionResult.Ok;
@@ -1155,7 +1163,7 @@ namespace TotalAndDroid.FileSystem
             {
                 var serialNumber = this.GetSerialNumber(path);
                 var imageName = string.Empty;
-                var confirmed = this.requestCallback(RequestType.MsgYesNo, "TotalAndDroid", string.Format("Reboot sideload '{0}'?", serialNumber), ref imageName, 400);
+                var confirmed = this.requestCallback(RequestType.MessageYesNo, "TotalAndDroid", string.Format("Reboot sideload '{0}'?", serialNumber), ref imageName, 400);
                 if (confirmed)
                 {
                     DeviceInfo device;
@@ -1165,7 +1173,7 @@ namespace TotalAndDroid.FileSystem
                     }
 
                     path = @"\";
-                    return ExecutionResult.Symlink;
+                    return ExecutionResult.SymbolicLink;
                 }
 
                 return ExecutionResult.Ok;
@@ -1175,7 +1183,7 @@ namespace TotalAndDroid.FileSystem
             {
                 var serialNumber = this.GetSerialNumber(path);
                 var imageName = string.Empty;
-                var confirmed = this.requestCallback(RequestType.MsgYesNo, "TotalAndDroid", string.Format("Reboot sideload auto reboot '{0}'?", serialNumber), ref imageName, 400);
+                var confirmed = this.requestCallback(RequestType.MessageYesNo, "TotalAndDroid", string.Format("Reboot sideload auto reboot '{0}'?", serialNumber), ref imageName, 400);
                 if (confirmed)
                 {
                     DeviceInfo device;
@@ -1185,7 +1193,7 @@ namespace TotalAndDroid.FileSystem
                     }
 
                     path = @"\";
-                    return ExecutionResult.Symlink;
+                    return ExecutionResult.SymbolicLink;
                 }
 
                 return ExecutionResult.Ok;
@@ -1195,17 +1203,17 @@ namespace TotalAndDroid.FileSystem
             {
                 var serialNumber = this.GetSerialNumber(path);
                 var imageName = string.Empty;
-                var confirmed = this.requestCallback(RequestType.MsgYesNo, "TotalAndDroid", string.Format("Reboot into bootloader '{0}'?", serialNumber), ref imageName, 400);
+                var confirmed = this.requestCallback(RequestType.MessageYesNo, "TotalAndDroid", string.Format("Reboot into bootloader '{0}'?", serialNumber), ref imageName, 400);
                 if (confirmed)
                 {
                     DeviceInfo device;
                     if (this.serialNumberToDevice.TryGetValue(serialNumber, out device))
                     {
-                        this.DeviceService.RebootAsync(device, RebootOption.Boot);
+                        this.DeviceService.RebootAsync(device, RebootOption.Bootloader);
                     }
 
                     path = @"\";
-                    return ExecutionResult.Symlink;
+                    return ExecutionResult.SymbolicLink;
                 }
 
                 return ExecutionResult.Ok;
@@ -1215,7 +1223,7 @@ namespace TotalAndDroid.FileSystem
             {
                 this.ShowOptions(owner);
                 path = @"\";
-                return ExecutionResult.Symlink;
+                return ExecutionResult.SymbolicLink;
             }
 
             if (executionVerb == ExecutionVerbs.Chmod)
@@ -1236,12 +1244,12 @@ namespace TotalAndDroid.FileSystem
                     }
                     else
                     {
-                        return ExecutionResult.Failed;
+                        return ExecutionResult.Error;
                     }
                 }
             }
 
-            return ExecutionResult.Yourself;
+            return ExecutionResult.ExecuteLocally;
         }
 
         /// <summary>
@@ -1269,7 +1277,7 @@ namespace TotalAndDroid.FileSystem
                 var lines = result.Result;
                 foreach (var line in lines)
                 {
-                    this.Logger.LogMessage(LogLevel.Debug, line);
+                    this.Logger.LogMessage(LogLevel.Verbose, line);
                 }
             }
         }
@@ -1476,13 +1484,13 @@ namespace TotalAndDroid.FileSystem
                 while (!stop)
                 {
                     var response2 = string.Empty;
-                    this.requestCallback(RequestType.MsgOk, "TotalAndDroid", "Must change operation...", ref response2, 100);
+                    this.requestCallback(RequestType.MessageOk, "TotalAndDroid", "Must change operation...", ref response2, 100);
                 }
 
                 if (!string.IsNullOrEmpty(response))
                 {
                     var response2 = string.Empty;
-                    this.requestCallback(RequestType.MsgOk, "TotalAndDroid", response, ref response2, 100);
+                    this.requestCallback(RequestType.MessageOk, "TotalAndDroid", response, ref response2, 100);
                 }
             }
 
@@ -1740,7 +1748,7 @@ namespace TotalAndDroid.FileSystem
             while (context.isWaiting)
             {
                 var response = string.Empty;
-                this.requestCallback(RequestType.MsgOk, "TotalAndDroid", ResourceStrings.DecodeString(-1359597881), ref response, 100);
+                this.requestCallback(RequestType.MessageOk, "TotalAndDroid", ResourceStrings.DecodeString(-1359597881), ref response, 100);
             }
         }
 
@@ -1757,7 +1765,7 @@ namespace TotalAndDroid.FileSystem
                 owner,
                 "TotalAndDroid",
                 ResourceStrings.DecodeString(-1359598042),
-                string.Format(ResourceStrings.DecodeString(-1359598078), Path.GetFileName(path)),
+                string.Format(ResourceStrings.DecodeString(-1359598078), Path.GetFileName(path.Replace('\\', Path.DirectorySeparatorChar))),
                 confirmed =>
                 {
                     try
@@ -1779,15 +1787,15 @@ namespace TotalAndDroid.FileSystem
                                 try
                                 {
                                     var applicationName = this.GetDevicePath(path);
-                                    applicationName = Path.GetFileName(applicationName.Substring(0, applicationName.Length - 1));
+                                    applicationName = Path.GetFileName(applicationName);
                                     var reply = this.DeviceService.UninstallApplicationAsync(device, applicationName).Result;
                                     if (reply.IsSuccess)
                                     {
-                                        resultMessage = string.Format(ResourceStrings.DecodeString(-1359601661), Environment.NewLine, Path.GetFileName(path));
+                                        resultMessage = string.Format(ResourceStrings.DecodeString(-1359601661), Environment.NewLine, Path.GetFileName(path.Replace('\\', Path.DirectorySeparatorChar)));
                                     }
                                     else
                                     {
-                                        resultMessage = string.Format(ResourceStrings.DecodeString(-1359601539), Environment.NewLine, Path.GetFileName(path));
+                                        resultMessage = string.Format(ResourceStrings.DecodeString(-1359601539), Environment.NewLine, Path.GetFileName(path.Replace('\\', Path.DirectorySeparatorChar)));
                                     }
                                 }
                                 finally
@@ -1807,13 +1815,13 @@ namespace TotalAndDroid.FileSystem
             while (isWaiting)
             {
                 var response = string.Empty;
-                this.requestCallback(RequestType.MsgOk, "TotalAndDroid", ResourceStrings.DecodeString(-1359597966), ref response, 100);
+                this.requestCallback(RequestType.MessageOk, "TotalAndDroid", ResourceStrings.DecodeString(-1359597966), ref response, 100);
             }
 
             if (!string.IsNullOrEmpty(resultMessage))
             {
                 var response = string.Empty;
-                this.requestCallback(RequestType.MsgOk, "TotalAndDroid", resultMessage, ref response, 100);
+                this.requestCallback(RequestType.MessageOk, "TotalAndDroid", resultMessage, ref response, 100);
             }
         }
 
@@ -1875,7 +1883,7 @@ namespace TotalAndDroid.FileSystem
                                     {
                                         resultMessage = ResourceStrings.DecodeString(-1359601227);
                                     }
-                                    else if (reply.OperationResult == OperationResult.FileExists)
+                                    else if (reply.OperationResult == OperationResult.Exists)
                                     {
                                         resultMessage = ResourceStrings.DecodeString(-1359601176);
                                     }
@@ -1903,13 +1911,13 @@ namespace TotalAndDroid.FileSystem
                 {
                     var response = string.Empty;
                     var message = ResourceStrings.DecodeString(-1359597651);
-                    this.requestCallback(RequestType.MsgOk, "TotalAndDroid", message, ref response, 100);
+                    this.requestCallback(RequestType.MessageOk, "TotalAndDroid", message, ref response, 100);
                 }
 
                 if (!string.IsNullOrEmpty(resultMessage))
                 {
                     var response = string.Empty;
-                    this.requestCallback(RequestType.MsgOk, "TotalAndDroid", resultMessage, ref response, 100);
+                    this.requestCallback(RequestType.MessageOk, "TotalAndDroid", resultMessage, ref response, 100);
                 }
             }
         }
@@ -1924,22 +1932,22 @@ namespace TotalAndDroid.FileSystem
             switch (result)
             {
                 case SyncOperationResult.Success:
-                    return FileOperationResult.OK;
+                    return FileOperationResult.Ok;
 
-                case SyncOperationResult.TargetInUse:
+                case SyncOperationResult.Exists:
                     return FileOperationResult.Exists;
 
-                case SyncOperationResult.NotExecutable:
-                    return FileOperationResult.Error;
+                case SyncOperationResult.ReadError:
+                    return FileOperationResult.ReadError;
 
                 case SyncOperationResult.NotSupported:
-                    return FileOperationResult.NotImplemented;
+                    return FileOperationResult.NotSupported;
 
                 case SyncOperationResult.NotFound:
-                    return FileOperationResult.NoSuchFile;
+                    return FileOperationResult.LocalFileNotFound;
 
                 default:
-                    return FileOperationResult.AccessDenied;
+                    return FileOperationResult.WriteError;
             }
         }
 
@@ -1977,8 +1985,8 @@ namespace TotalAndDroid.FileSystem
             if (this.VersionService.ExistNewVersion)
             {
                 pathToDevice.Add(@"\" + this.UpgradeItem, new DeviceInfo(this.PCSerialNumber, string.Empty));
-                this.Logger.LogMessage(LogLevel.Debug, string.Format("New version available: {0}.", this.VersionService.NewVersion));
-                this.Logger.LogMessage(LogLevel.Debug, string.Format(this.VersionService.NewVersionDescriptions));
+                this.Logger.LogMessage(LogLevel.Verbose, string.Format("New version available: {0}.", this.VersionService.NewVersion));
+                this.Logger.LogMessage(LogLevel.Verbose, this.VersionService.NewVersionDescriptions);
             }
 
             foreach (var device in devices)
@@ -1993,18 +2001,18 @@ namespace TotalAndDroid.FileSystem
                         name = Properties.Settings.Default.DeviceNames[device.DeviceId];
                         if (this.showSerialNumberMessage)
                         {
-                            this.logMessageCallback(LogMessageType.Error, string.Format("The serial number '{0}' of device model '{1}' has been renamed to '{2}'.", device.SerialNumber, device.DeviceId, name.Substring(1)));
+                            this.logMessageCallback(LogMessageType.ImportantError, string.Format("The serial number '{0}' of device model '{1}' has been renamed to '{2}'.", device.SerialNumber, device.DeviceId, name.Substring(1)));
                         }
                     }
                 }
 
                 if (!serialNumberSet.Add(device.SerialNumber))
                 {
-                    this.logMessageCallback(LogMessageType.Error, string.Format("The serial number '{0}' of the android device is already taken.", device.SerialNumber));
+                    this.logMessageCallback(LogMessageType.ImportantError, string.Format("The serial number '{0}' of the android device is already taken.", device.SerialNumber));
                 }
                 else if (pathToDevice.ContainsKey(name))
                 {
-                    this.logMessageCallback(LogMessageType.Error, string.Format("The renamed device model '{0}' of the serial number '{1}' masks an anonymous device of device model '{2}'.", name.Substring(1), device.SerialNumber, device.DeviceId));
+                    this.logMessageCallback(LogMessageType.ImportantError, string.Format("The renamed device model '{0}' of the serial number '{1}' masks an anonymous device of device model '{2}'.", name.Substring(1), device.SerialNumber, device.DeviceId));
                     name = @"\" + device.SerialNumber;
                     pathToDevice.Add(name, device);
                 }
@@ -2050,7 +2058,7 @@ namespace TotalAndDroid.FileSystem
                     var result = path.Substring(serialNumberLength);
                     if (!string.IsNullOrEmpty(result))
                     {
-                        var path2 = result.Replace(Path.DirectorySeparatorChar, AdbByClr.FileSystem.LinuxPath.DirectorySeparatorChar);
+                        var path2 = result.Replace('\\', AdbByClr.FileSystem.LinuxPath.DirectorySeparatorChar);
                         return path2;
                     }
                 }
@@ -2156,7 +2164,7 @@ namespace TotalAndDroid.FileSystem
 
             foreach (var name in names)
             {
-                var resourceStream = assembly.GetManifestResourceStream(typeof(AdbResources.AdbResources).Namespace + ".Files." + name);
+                var resourceStream = assembly.GetManifestResourceStream(typeof(AdbResources).Namespace + ".Files." + name);
                 try
                 {
                     if (resourceStream == null)

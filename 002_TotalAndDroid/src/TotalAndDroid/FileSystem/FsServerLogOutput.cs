@@ -37,10 +37,10 @@ namespace TotalAndDroid.FileSystem {
             case LogLevel.Info:
                 messageType = LogMessageType.Details;
                 break;
-            case LogLevel.Debug:
+            case LogLevel.Verbose:
                 messageType = LogMessageType.Details;
                 break;
-            case LogLevel.Warning:
+            case LogLevel.Warn:
                 messageType = LogMessageType.ImportantError;
                 break;
             default:

@@ -44,7 +44,7 @@ namespace TotalAndDroid.FileSystem
 			// Return and no check if last check is not older than three days.
 			if (DateTime.UtcNow < Properties.Settings.Default.LastUpdateCheckDate + TimeSpan.FromDays(3))
 			{
-				return Task.Factory.FromResult<int>(0);
+				return Task.FromResult<int>(0);
 			}
 
 			WebClient webClient = new WebClient();
@@ -66,7 +66,7 @@ namespace TotalAndDroid.FileSystem
 						Version version;
 						if (!Version.TryParse(text, out version))
 						{
-							Logger.LogMessage(LogLevel.Message, string.Format(Strings.InvalidVersionInformationMessage, text));
+							Logger.LogMessage(LogLevel.Info, string.Format(Strings.InvalidVersionInformationMessage, text));
 							return;
 						}
 						string releaseNotes = await reader.ReadToEndAsync();

@@ -289,7 +289,7 @@ namespace TotalAndDroid.Interactivity
                 case InteractiveOperation.DeleteSelectedFiles:
                     try
                     {
-                        Clipboard.Clear();
+                        new Action(() => Clipboard.Clear())(); // own method: a missing PresentationCore (Mono) is caught here
                     } catch{}
                     break;
             }

@@ -48,12 +48,16 @@ namespace TotalByClr.Server
             try
             {
                 OperationId = operationId;
+                LogProc = logProcCallback;
+                ProgressProc = progressProc;
+                RequestProc = requestProc;
                 OpenMutexAndSignal(exitMutexName);
                 Program.RegisterProcessId(processId);
                 string startPath = string.IsNullOrEmpty(pluginFullPath) ? Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) : Path.GetDirectoryName(pluginFullPath);
                 AggregateCatalog catalog = new AggregateCatalog();
                 catalog.Catalogs.Add(new AssemblyCatalog(typeof(TotalAndDroidFsService).Assembly));
                 catalog.Catalogs.Add(new AssemblyCatalog(this.GetType().Assembly));
+                catalog.Catalogs.Add(new AssemblyCatalog(typeof(AdbByClr.Communication.CommunicationService).Assembly));
                 catalog.Catalogs.Add(new DirectoryCatalog(startPath, "TotalByClr*.dll"));
 
                 _container = new CompositionContainer(catalog);

@@ -38,7 +38,7 @@ public sealed class TotalFileSystemService2 : ITotalFileSystemService
         LogTarget = logProc;
         ProgressTarget = progressProc;
         RequestTarget = requestProc;
-        OnLogMessage(LogMessageType.FsDebug, FsService.Name);
+        OnLogMessage(LogMessageType.Details, FsService.Name);
         searches = new ConcurrentDictionary<long, IEnumerator<NetFileSystemInfo>>();
         FsService.Initialize(pluginNumber, OnProgress, OnLogMessage, OnRequest);
     }
@@ -153,7 +153,7 @@ public sealed class TotalFileSystemService2 : ITotalFileSystemService
 
             var fileExistence = FsService.Exists(remoteName);
             var fileMode = FileMode.CreateNew;
-            var fileExistenceHint = FileExistenceHint.Default;
+            var fileExistenceHint = FileExistenceHint.None;
             bool flag2;
             if (FlagExtensions.HasFlag(copyFlags, 1) || FlagExtensions.HasFlag(copyFlags, 2))
             {
@@ -164,14 +164,14 @@ public sealed class TotalFileSystemService2 : ITotalFileSystemService
                     flag2 = FlagExtensions.HasFlag(copyFlags, 8);
                     if (flag2)
                     {
-                        fileExistenceHint = FileExistenceHint.SetTimeFromOriginal;
+                        fileExistenceHint = FileExistenceHint.ExistsSameCase;
                     }
                     else
                     {
                         flag2 = FlagExtensions.HasFlag(copyFlags, 16);
                         if (flag2)
                         {
-                            fileExistenceHint = FileExistenceHint.OverwriteAttribs;
+                            fileExistenceHint = FileExistenceHint.ExistsDifferentCase;
                         }
                     }
                 }
@@ -180,7 +180,7 @@ public sealed class TotalFileSystemService2 : ITotalFileSystemService
                     flag2 = FlagExtensions.HasFlag(copyFlags, 2);
                     if (flag2)
                     {
-                        flag2 = fileExistence != FileExistence.Directory;
+                        flag2 = fileExistence != FileExistence.ExistsSupportsResume;
                         if (flag2)
                         {
                             return 6;
@@ -192,13 +192,13 @@ public sealed class TotalFileSystemService2 : ITotalFileSystemService
             }
             else
             {
-                flag2 = fileExistence == FileExistence.File;
+                flag2 = fileExistence == FileExistence.Exists;
                 if (flag2)
                 {
                     return 1;
                 }
 
-                flag2 = fileExistence == FileExistence.Directory;
+                flag2 = fileExistence == FileExistence.ExistsSupportsResume;
                 if (flag2)
                 {
                     return 7;
@@ -214,10 +214,10 @@ public sealed class TotalFileSystemService2 : ITotalFileSystemService
             var fileOperationResult = FsService.PutFile(localName, remoteName, fileMode, fileExistenceHint);
             if (OnProgress(localName, remoteName, 100))
             {
-                fileOperationResult = FileOperationResult.Aborted;
+                fileOperationResult = FileOperationResult.UserAbort;
             }
 
-            if (fileOperationResult == FileOperationResult.Aborted)
+            if (fileOperationResult == FileOperationResult.UserAbort)
             {
                 return 5;
             }
@@ -241,7 +241,7 @@ public sealed class TotalFileSystemService2 : ITotalFileSystemService
         try
         {
             var fileExistence = FsService.Exists(remoteName);
-            var flag = fileExistence == FileExistence.Default;
+            var flag = fileExistence == FileExistence.NotExists;
             if (flag)
             {
                 return 2;
@@ -261,7 +261,7 @@ public sealed class TotalFileSystemService2 : ITotalFileSystemService
                     flag2 = FlagExtensions.HasFlag(copyFlags, 2);
                     if (flag2)
                     {
-                        flag3 = fileExistence != FileExistence.File;
+                        flag3 = fileExistence != FileExistence.Exists;
                         if (flag3)
                         {
                             return 6;
@@ -276,13 +276,13 @@ public sealed class TotalFileSystemService2 : ITotalFileSystemService
                 flag3 = fileUtility.FileExists(localName);
                 if (flag3)
                 {
-                    flag3 = fileExistence == FileExistence.File;
+                    flag3 = fileExistence == FileExistence.Exists;
                     if (flag3)
                     {
                         return 1;
                     }
 
-                    flag3 = fileExistence == FileExistence.Directory;
+                    flag3 = fileExistence == FileExistence.ExistsSupportsResume;
                     if (flag3)
                     {
                         return 7;
@@ -299,7 +299,7 @@ public sealed class TotalFileSystemService2 : ITotalFileSystemService
             var fileOperationResult = FsService.GetFile(remoteName, localName, fileMode, (NetRemoteFileSystemInfo) remoteInfo, FlagExtensions.HasFlag(copyFlags, 4));
             if (OnProgress(remoteName, localName, 100))
             {
-                fileOperationResult = FileOperationResult.Aborted;
+                fileOperationResult = FileOperationResult.UserAbort;
             }
 
             return ToResultCode(fileOperationResult);
@@ -315,7 +315,7 @@ public sealed class TotalFileSystemService2 : ITotalFileSystemService
         try
         {
             var fileExistence = FsService.Exists(oldName);
-            var flag = fileExistence == FileExistence.Default;
+            var flag = fileExistence == FileExistence.NotExists;
             if (flag)
             {
                 return 2;
@@ -326,7 +326,7 @@ public sealed class TotalFileSystemService2 : ITotalFileSystemService
             if (!overwrite)
             {
                 var fileExistence2 = FsService.Exists(newName);
-                flag2 = fileExistence2 != FileExistence.Default;
+                flag2 = fileExistence2 != FileExistence.NotExists;
                 if (flag2)
                 {
                     return 1;
@@ -355,7 +355,7 @@ public sealed class TotalFileSystemService2 : ITotalFileSystemService
 
             if (OnProgress(oldName, newName, 100))
             {
-                fileOperationResult = FileOperationResult.Aborted;
+                fileOperationResult = FileOperationResult.UserAbort;
             }
 
             return ToResultCode(fileOperationResult);
@@ -398,19 +398,19 @@ public sealed class TotalFileSystemService2 : ITotalFileSystemService
         if (verb == StringTable.GetString(557331704))
         {
             argument = null;
-            return ExecutionVerbs.ChangeFolder;
+            return ExecutionVerbs.Open;
         }
 
         if (verb == StringTable.GetString(557331701))
         {
             argument = null;
-            return ExecutionVerbs.NewFolder;
+            return ExecutionVerbs.Properties;
         }
 
         if (verb.StartsWith(StringTable.GetString(557331684), StringComparison.OrdinalIgnoreCase))
         {
             argument = verb.Replace(StringTable.GetString(557331600), string.Empty);
-            return ExecutionVerbs.Properties;
+            return ExecutionVerbs.Chmod;
         }
 
         if (!verb.StartsWith(StringTable.GetString(557331599), StringComparison.OrdinalIgnoreCase))
@@ -420,7 +420,7 @@ public sealed class TotalFileSystemService2 : ITotalFileSystemService
         }
 
         argument = verb.Replace(StringTable.GetString(557331599), string.Empty);
-        return ExecutionVerbs.Command;
+        return ExecutionVerbs.Quote;
     }
 
     public int NetFsGetBackgroundFlags(uint context)
@@ -443,15 +443,17 @@ public sealed class TotalFileSystemService2 : ITotalFileSystemService
         {
             case FileOperationResult.Ok:
                 return 0;
-            case FileOperationResult.InternalError:
+            case FileOperationResult.Exists:
+                return 1;
+            case FileOperationResult.LocalFileNotFound:
                 return 2;
-            case FileOperationResult.NotImplemented:
+            case FileOperationResult.ReadError:
                 return 3;
-            case FileOperationResult.ExceedsMaxTotalPathLength:
+            case FileOperationResult.WriteError:
                 return 4;
-            case FileOperationResult.Aborted:
+            case FileOperationResult.UserAbort:
                 return 5;
-            case FileOperationResult.Exception:
+            case FileOperationResult.NotSupported:
                 return 6;
             default:
                 throw new InvalidOperationException(string.Format(StringTable.GetString(557331643), result));
