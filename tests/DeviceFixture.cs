@@ -6,6 +6,8 @@ namespace TotalAndDroid.Tests
     using System.IO;
     using System.Net;
     using System.Net.Sockets;
+    using System.Text;
+    using System.Threading;
     using Xunit;
 
     [CollectionDefinition("device")]
@@ -15,7 +17,8 @@ namespace TotalAndDroid.Tests
 
     /// <summary>
     /// Starts the adb server (if none runs), the device stand-in on a free port with a temporary data folder,
-    /// and connects the two; stops what it started.
+    /// and connects the two; stops what it started. The maker's web site is a local HTTP server reached through
+    /// http_proxy, and the plug-in's settings live in a temporary folder.
     /// </summary>
     public class DeviceFixture : IDisposable
     {
@@ -23,8 +26,16 @@ namespace TotalAndDroid.Tests
         private readonly List<string> dataDirs = new List<string>();
         private readonly bool startedServer;
 
+        private readonly TcpListener site = new TcpListener(IPAddress.Loopback, 0);
+        private readonly string settingsDir;
+
         public DeviceFixture()
         {
+            this.site.Start();
+            new Thread(this.ServeSite) { IsBackground = true }.Start();
+            Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + ((IPEndPoint)this.site.LocalEndpoint).Port);
+            this.settingsDir = Path.Combine(Path.GetTempPath(), "totalanddroid-settings-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", this.settingsDir);
             this.RepositoryRoot = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(this.RepositoryRoot, "TotalAndDroid.sln")))
             {
@@ -52,6 +63,13 @@ namespace TotalAndDroid.Tests
         public string Serial { get; private set; }
 
         public string DataDir { get; private set; }
+
+        /// <summary>
+        /// The version file the maker's site serves; every request the site gets is added to SiteRequests.
+        /// </summary>
+        public string VersionFile { get; set; } = "0.0.0.0";
+
+        public List<string> SiteRequests { get; } = new List<string>();
 
         /// <summary>
         /// Starts one more device stand-in, not connected to the adb server, and returns its port.
@@ -89,10 +107,36 @@ namespace TotalAndDroid.Tests
             }
 
             this.dataDirs.ForEach(dir => Directory.Delete(dir, true));
+            this.site.Stop();
+            if (Directory.Exists(this.settingsDir))
+            {
+                Directory.Delete(this.settingsDir, true);
+            }
 
             if (this.startedServer)
             {
                 Adb("kill-server");
+            }
+        }
+
+        private void ServeSite()
+        {
+            while (true)
+            {
+                using (var client = this.site.AcceptTcpClient())
+                using (var stream = client.GetStream())
+                {
+                    var reader = new StreamReader(stream);
+                    this.SiteRequests.Add(reader.ReadLine());
+                    while (!string.IsNullOrEmpty(reader.ReadLine()))
+                    {
+                    }
+
+                    byte[] body = Encoding.ASCII.GetBytes(this.VersionFile);
+                    byte[] head = Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
+                    stream.Write(head, 0, head.Length);
+                    stream.Write(body, 0, body.Length);
+                }
             }
         }
 
