@@ -74,7 +74,7 @@ namespace TotalAndDroid.Tests
         /// <summary>
         /// Starts one more device stand-in, not connected to the adb server, and returns its port.
         /// </summary>
-        public int StartDevice(out string dataDir)
+        public int StartDevice(out string dataDir, string path = null)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -82,7 +82,13 @@ namespace TotalAndDroid.Tests
             listener.Stop();
             dataDir = Path.Combine(Path.GetTempPath(), "androiddevice-" + port);
             string exe = Path.Combine(this.RepositoryRoot, "stubs", "AndroidDevice", "bin", "Debug", "net48", "AndroidDevice.exe");
-            var device = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" {1} \"{2}\"", exe, port, dataDir)) { UseShellExecute = false, RedirectStandardOutput = true });
+            var start = new ProcessStartInfo("mono", string.Format("\"{0}\" {1} \"{2}\"", exe, port, dataDir)) { UseShellExecute = false, RedirectStandardOutput = true };
+            if (path != null)
+            {
+                start.EnvironmentVariables["PATH"] = path;
+            }
+
+            var device = Process.Start(start);
             this.devices.Add(device);
             this.dataDirs.Add(dataDir);
             device.StandardOutput.ReadLine(); // "listening on ..."

@@ -3,6 +3,7 @@ namespace TotalAndDroid.Tests
     using System;
     using System.Collections.Generic;
     using System.ComponentModel.Composition.Hosting;
+    using System.Diagnostics;
     using System.Drawing;
     using System.IO;
     using System.Linq;
@@ -76,6 +77,27 @@ namespace TotalAndDroid.Tests
             Assert.Contains(this.service.GetFileSystemInfos(this.Device), i => i.Name == "[Device]" && i is NetDirectoryInfo);
             var features = this.service.GetFileSystemInfos(this.Device + @"\[Device]").Select(i => i.Name).ToList();
             Assert.Equal(new[] { "logcat.txt", "bugreport.txt", "dmesg.txt", "Reboot", "screenshot.png", "Reboot Recovery", "Reboot Bootloader", "Reboot Sideload", "Applications", "Reboot Safe Mode", "Reboot Sideload Auto Reboot" }, features);
+        }
+
+        [Fact]
+        public void FeatureFolderLacksTheBusyboxItemsWithoutBusybox()
+        {
+            string bin = Path.Combine(this.dir, "bin"), dataDir;
+            Process.Start("sh", string.Format("-c 'mkdir {0} && ln -s /usr/bin/* {0}/ && rm {0}/busybox'", bin)).WaitForExit();
+            string other = "127.0.0.1:" + this.fixture.StartDevice(out dataDir, bin);
+            DeviceFixture.Adb("connect " + other);
+            try
+            {
+                this.service.GetFileSystemInfos(@"\");
+                var features = this.service.GetFileSystemInfos(@"\" + other + @"\[Device]").Select(i => i.Name).ToList();
+                Assert.Contains("Reboot Sideload", features);
+                Assert.DoesNotContain("Reboot Safe Mode", features);
+                Assert.DoesNotContain("Reboot Sideload Auto Reboot", features);
+            }
+            finally
+            {
+                DeviceFixture.Adb("disconnect " + other);
+            }
         }
 
         [Fact]
