@@ -23,14 +23,12 @@ namespace TotalAndDroid.Tests
         private readonly TotalAndDroidFsService service;
         private readonly List<string> log = new List<string>();
         private readonly Queue<string> answers = new Queue<string>();
-        private readonly List<string> questions = new List<string>();
         private readonly string dir = Path.Combine(Path.GetTempPath(), "service-" + Guid.NewGuid().ToString("N"));
 
         public ServiceTests(DeviceFixture fixture)
         {
             this.fixture = fixture;
-            var catalog = new AggregateCatalog(new AssemblyCatalog(typeof(TotalAndDroidFsService).Assembly), new AssemblyCatalog(typeof(CommunicationService).Assembly));
-            this.service = (TotalAndDroidFsService)new CompositionContainer(catalog).GetExportedValue<IFsService>();
+            this.service = Compose();
             this.service.Initialize(1, (source, target, percent) => false, (type, text) => this.log.Add(type + " " + text), this.Request);
             Directory.CreateDirectory(this.dir);
         }
@@ -180,7 +178,7 @@ namespace TotalAndDroid.Tests
             Assert.Equal(FileOperationResult.Ok, this.service.Move(this.Device, @"\My Phone"));
             try
             {
-                var another = (TotalAndDroidFsService)new CompositionContainer(new AggregateCatalog(new AssemblyCatalog(typeof(TotalAndDroidFsService).Assembly), new AssemblyCatalog(typeof(CommunicationService).Assembly))).GetExportedValue<IFsService>();
+                var another = Compose();
                 another.Initialize(2, (s, t, p) => false, (type, text) => { }, this.Request);
                 var root = another.GetFileSystemInfos(@"\").Select(i => i.Name).ToList();
                 Assert.Contains("My Phone", root);
@@ -322,9 +320,14 @@ namespace TotalAndDroid.Tests
             Assert.Contains(this.log, l => l.Contains("Invalid address 'not-an-address'"));
         }
 
+        private static TotalAndDroidFsService Compose()
+        {
+            var catalog = new AggregateCatalog(new AssemblyCatalog(typeof(TotalAndDroidFsService).Assembly), new AssemblyCatalog(typeof(CommunicationService).Assembly));
+            return (TotalAndDroidFsService)new CompositionContainer(catalog).GetExportedValue<IFsService>();
+        }
+
         private bool Request(RequestType type, string title, string text, ref string returned, int maxLength)
         {
-            this.questions.Add(text);
             if (type == RequestType.MessageOk)
             {
                 return true;

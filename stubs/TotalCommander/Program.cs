@@ -81,7 +81,7 @@ namespace TotalCommander
                 case "ls":
                     var findData = new NET_WIN32_FIND_DATAW();
                     long handle = plugin.NetFsFindFirst(w[1], ref findData, ++operationId);
-                    if (handle == -1 || handle == 2 || handle == 18)
+                    if (handle == 2 || handle == 18)
                     {
                         Console.WriteLine("(no files)");
                         return;
