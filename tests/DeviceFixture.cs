@@ -36,6 +36,7 @@ namespace TotalAndDroid.Tests
             Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + ((IPEndPoint)this.site.LocalEndpoint).Port);
             this.settingsDir = Path.Combine(Path.GetTempPath(), "totalanddroid-settings-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", this.settingsDir);
+            Console.SetIn(new StringReader(string.Empty)); // the plug-in's dialogs read their answer here: dismissed
             this.RepositoryRoot = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(this.RepositoryRoot, "TotalAndDroid.sln")))
             {

@@ -23,6 +23,7 @@ namespace TotalAndDroid.Tests
         private readonly TotalAndDroidFsService service;
         private readonly List<string> log = new List<string>();
         private readonly Queue<string> answers = new Queue<string>();
+        private readonly List<string> messages = new List<string>();
         private readonly string dir = Path.Combine(Path.GetTempPath(), "service-" + Guid.NewGuid().ToString("N"));
 
         public ServiceTests(DeviceFixture fixture)
@@ -42,6 +43,7 @@ namespace TotalAndDroid.Tests
         {
             this.service.Dispose();
             Directory.Delete(this.dir, true);
+            Console.SetIn(new StringReader(string.Empty));
         }
 
         [Fact]
@@ -320,6 +322,85 @@ namespace TotalAndDroid.Tests
             Assert.Contains(this.log, l => l.Contains("Invalid address 'not-an-address'"));
         }
 
+        [Fact]
+        public void InstallDialogInstallsWithTheChosenOption()
+        {
+            string path = this.Remote("org.example.dialog.apk");
+            this.Local("org.example.dialog.apk", "apk");
+            this.service.GetFileSystemInfos(@"\");
+            this.Answer(path, ExecutionVerbs.Open, null, "\n");
+            Assert.DoesNotContain("org.example.dialog", this.Packages());
+            this.Answer(path, ExecutionVerbs.Open, null, "1\n");
+            Assert.Contains("org.example.dialog", this.Packages());
+            this.Answer(path, ExecutionVerbs.Open, null, "1\n");
+            Assert.Equal("Application already installed.", this.messages.Last());
+            this.Answer(path, ExecutionVerbs.Open, null, "3\n");
+            Assert.Equal("Application installed.", this.messages.Last());
+        }
+
+        [Fact]
+        public void UninstallDialogRemovesThePackageOnlyOnYes()
+        {
+            File.AppendAllText(Path.Combine(this.fixture.DataDir, "packages"), "org.example.gone\n");
+            string path = this.Device + @"\[Device]\Applications\org.example.gone";
+            this.service.GetFileSystemInfos(@"\");
+            this.Answer(path, ExecutionVerbs.Open, null, "2\n");
+            Assert.Contains("org.example.gone", this.Packages());
+            this.Answer(path, ExecutionVerbs.Open, null, "1\n");
+            Assert.DoesNotContain("org.example.gone", this.Packages());
+            Assert.DoesNotContain(this.service.GetFileSystemInfos(this.Device + @"\[Device]\Applications"), i => i.Name == "org.example.gone");
+        }
+
+        [Fact]
+        public void OptionsDialogClearsDeviceNamesOrResetsTheSettings()
+        {
+            var settings = typeof(TotalAndDroidFsService).Assembly.GetType("TotalAndDroid.Properties.Settings").GetProperty("Default").GetValue(null);
+            this.service.GetFileSystemInfos(@"\");
+            Assert.Equal(FileOperationResult.Ok, this.service.Move(this.Device, @"\Named Phone"));
+            try
+            {
+                this.Answer(@"\Options", ExecutionVerbs.Open, null, "2\n");
+                Assert.Contains(this.service.GetFileSystemInfos(@"\"), i => i.Name == this.fixture.Serial);
+            }
+            finally
+            {
+                this.service.Move(@"\Named Phone", this.Device); // no device has that name once it works
+            }
+
+            settings.GetType().GetProperty("LastUsedIPPort").SetValue(settings, "127.0.0.1:1");
+            this.Answer(@"\Options", ExecutionVerbs.Open, null, "1\n");
+            Assert.Equal(string.Empty, settings.GetType().GetProperty("LastUsedIPPort").GetValue(settings));
+        }
+
+        [Fact]
+        public void DeleteMenuComputesFolderSizesAndDeletesTheFolderOnYes()
+        {
+            string folder = Path.Combine(this.dir, "menu");
+            Directory.CreateDirectory(Path.Combine(folder, "big"));
+            File.WriteAllBytes(Path.Combine(folder, "big", "data.bin"), new byte[100000]);
+            this.service.GetFileSystemInfos(@"\");
+            this.Answer(this.Remote("menu"), ExecutionVerbs.Quote, "deletemenu", "1\n");
+            var entries = this.service.GetFileSystemInfos(this.Remote("menu")).ToList();
+            Assert.InRange(entries.OfType<NetDirectoryInfo>().Single(i => i.Name == "big").Length, 90, 110); // du counts kilobytes
+            Assert.Contains(entries, i => i.Name == "[Refresh]");
+            this.Answer(this.Remote("menu"), ExecutionVerbs.Quote, "deletemenu", "2\n2\n");
+            Assert.True(Directory.Exists(folder));
+            this.Answer(this.Remote("menu"), ExecutionVerbs.Quote, "deletemenu", "2\n1\n");
+            Assert.False(Directory.Exists(folder));
+        }
+
+        private void Answer(string path, ExecutionVerbs verb, string args, string input)
+        {
+            Console.SetIn(new StringReader(input));
+            Assert.Equal(ExecutionResult.SymbolicLink, this.service.Execute(ref path, verb, args));
+        }
+
+        private List<string> Packages()
+        {
+            string packages = Path.Combine(this.fixture.DataDir, "packages");
+            return File.Exists(packages) ? File.ReadAllLines(packages).ToList() : new List<string>();
+        }
+
         private static TotalAndDroidFsService Compose()
         {
             var catalog = new AggregateCatalog(new AssemblyCatalog(typeof(TotalAndDroidFsService).Assembly), new AssemblyCatalog(typeof(CommunicationService).Assembly));
@@ -330,6 +411,11 @@ namespace TotalAndDroid.Tests
         {
             if (type == RequestType.MessageOk)
             {
+                if (this.messages.LastOrDefault() != text)
+                {
+                    this.messages.Add(text); // the wait loops repeat their message while a dialog is open
+                }
+
                 return true;
             }
 

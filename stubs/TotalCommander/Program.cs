@@ -20,6 +20,7 @@ namespace TotalCommander
 
         private static uint operationId;
         private static TotalFileSystemService plugin;
+        private static string lastMessage;
 
         public static void Main(string[] args)
         {
@@ -54,6 +55,7 @@ namespace TotalCommander
 
                     try
                     {
+                        lastMessage = null;
                         Run(words);
                     }
                     catch (Exception exception)
@@ -90,8 +92,9 @@ namespace TotalCommander
                     do
                     {
                         bool directory = (findData.dwFileAttributes & 0x10) != 0;
+                        long size = ((long)findData.nFileSizeHigh << 32) | findData.nFileSizeLow;
                         DateTime time = findData.ftLastWriteTime.dwHighDateTime == uint.MaxValue ? DateTime.MinValue : (DateTime)findData.ftLastWriteTime;
-                        Console.WriteLine("{0,-16} {1,12} {2}", time == DateTime.MinValue ? "" : time.ToString("yyyy-MM-dd HH:mm"), directory ? "<DIR>" : (((long)findData.nFileSizeHigh << 32) | findData.nFileSizeLow).ToString(), findData.cFileName);
+                        Console.WriteLine("{0,-16} {1,12} {2}", time == DateTime.MinValue ? "" : time.ToString("yyyy-MM-dd HH:mm"), directory && size == 0 ? "<DIR>" : (directory ? "<DIR> " : string.Empty) + size, findData.cFileName);
                     }
                     while (plugin.NetFsFindNext(handle, ref findData, ++operationId));
                     plugin.NetFsFindClose(handle, ++operationId);
@@ -138,12 +141,22 @@ namespace TotalCommander
 
         private static void OnRequest(int pluginNr, uint operation, int requestType, string customTitle, string customText, ref string returnedText, int maxlen, ref bool result)
         {
-            Console.WriteLine("[{0}] {1}", customTitle, customText);
             if (requestType == 8)
             {
-                result = true; // MsgOK only shows the message
+                // MsgOK only shows the message; the plug-in repeats it while a dialog is open, so it is shown once
+                if (customText != lastMessage)
+                {
+                    Console.WriteLine("[{0}] {1}", customTitle, customText);
+                }
+
+                lastMessage = customText;
+                Thread.Sleep(100);
+                result = true;
                 return;
             }
+
+            lastMessage = null;
+            Console.WriteLine("[{0}] {1}", customTitle, customText);
 
             Console.Write(requestType == 9 || requestType == 10 ? "(y/n) " : string.Format("[{0}] ", returnedText));
             string answer = Console.ReadLine();

@@ -106,6 +106,8 @@ namespace TotalAndDroid.Interactivity
 
             try
             {
+                new Action(() => // own method: a missing PresentationCore (Mono) is caught here
+                {
                 if (Clipboard.ContainsData("FileDrop"))
                 {
                     var paths = Clipboard.GetData("FileDrop") as string;
@@ -113,6 +115,7 @@ namespace TotalAndDroid.Interactivity
                         selectedFiles = paths.Split(Environment.NewLine.ToCharArray(),
                                                     StringSplitOptions.RemoveEmptyEntries);
                 }
+                })();
             }
             catch
             {
