@@ -6,8 +6,6 @@ namespace TotalAndDroid.Tests
     using System.IO;
     using System.Net;
     using System.Net.Sockets;
-    using System.Text;
-    using System.Threading;
     using Xunit;
 
     [CollectionDefinition("device")]
@@ -17,8 +15,8 @@ namespace TotalAndDroid.Tests
 
     /// <summary>
     /// Starts the adb server (if none runs), the device stand-in on a free port with a temporary data folder,
-    /// and connects the two; stops what it started. The maker's web site is a local HTTP server reached through
-    /// http_proxy, and the plug-in's settings live in a temporary folder.
+    /// and connects the two; stops what it started. The maker's web site is its stand-in (stubs/MakerSite) serving a
+    /// temporary folder through http_proxy, and the plug-in's settings live in a temporary folder.
     /// </summary>
     public class DeviceFixture : IDisposable
     {
@@ -26,22 +24,26 @@ namespace TotalAndDroid.Tests
         private readonly List<string> dataDirs = new List<string>();
         private readonly bool startedServer;
 
-        private readonly TcpListener site = new TcpListener(IPAddress.Loopback, 0);
+        private readonly Process site;
+        private readonly string siteDir = Path.Combine(Path.GetTempPath(), "makersite-" + Guid.NewGuid().ToString("N"));
         private readonly string settingsDir;
 
         public DeviceFixture()
         {
-            this.site.Start();
-            new Thread(this.ServeSite) { IsBackground = true }.Start();
-            Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + ((IPEndPoint)this.site.LocalEndpoint).Port);
-            this.settingsDir = Path.Combine(Path.GetTempPath(), "totalanddroid-settings-" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", this.settingsDir);
-            Console.SetIn(new StringReader(string.Empty)); // the plug-in's dialogs read their answer here: dismissed
             this.RepositoryRoot = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(this.RepositoryRoot, "TotalAndDroid.sln")))
             {
                 this.RepositoryRoot = Path.GetDirectoryName(this.RepositoryRoot.TrimEnd(Path.DirectorySeparatorChar));
             }
+
+            Directory.CreateDirectory(this.siteDir);
+            this.VersionFile = "0.0.0.0";
+            string siteExe = Path.Combine(this.RepositoryRoot, "stubs", "MakerSite", "bin", "Debug", "net48", "MakerSite.exe");
+            this.site = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" 0 \"{1}\"", siteExe, this.siteDir)) { UseShellExecute = false, RedirectStandardOutput = true });
+            Environment.SetEnvironmentVariable("http_proxy", "http://" + this.site.StandardOutput.ReadLine().Substring("listening on ".Length));
+            this.settingsDir = Path.Combine(Path.GetTempPath(), "totalanddroid-settings-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", this.settingsDir);
+            Console.SetIn(new StringReader(string.Empty)); // the plug-in's dialogs read their answer here: dismissed
 
             this.startedServer = !IsListening(5037);
             if (this.startedServer)
@@ -66,11 +68,12 @@ namespace TotalAndDroid.Tests
         public string DataDir { get; private set; }
 
         /// <summary>
-        /// The version file the maker's site serves; every request the site gets is added to SiteRequests.
+        /// Writes the version file the maker's site serves.
         /// </summary>
-        public string VersionFile { get; set; } = "0.0.0.0";
-
-        public List<string> SiteRequests { get; } = new List<string>();
+        public string VersionFile
+        {
+            set { File.WriteAllText(Path.Combine(this.siteDir, "version.txt"), value); }
+        }
 
         /// <summary>
         /// Starts one more device stand-in, not connected to the adb server, and returns its port.
@@ -114,7 +117,9 @@ namespace TotalAndDroid.Tests
             }
 
             this.dataDirs.ForEach(dir => Directory.Delete(dir, true));
-            this.site.Stop();
+            this.site.Kill();
+            this.site.WaitForExit();
+            Directory.Delete(this.siteDir, true);
             if (Directory.Exists(this.settingsDir))
             {
                 Directory.Delete(this.settingsDir, true);
@@ -123,27 +128,6 @@ namespace TotalAndDroid.Tests
             if (this.startedServer)
             {
                 Adb("kill-server");
-            }
-        }
-
-        private void ServeSite()
-        {
-            while (true)
-            {
-                using (var client = this.site.AcceptTcpClient())
-                using (var stream = client.GetStream())
-                {
-                    var reader = new StreamReader(stream);
-                    this.SiteRequests.Add(reader.ReadLine());
-                    while (!string.IsNullOrEmpty(reader.ReadLine()))
-                    {
-                    }
-
-                    byte[] body = Encoding.ASCII.GetBytes(this.VersionFile);
-                    byte[] head = Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
-                    stream.Write(head, 0, head.Length);
-                    stream.Write(body, 0, body.Length);
-                }
             }
         }
 

@@ -217,7 +217,9 @@ namespace TotalAndDroid.Tests
             using (var image = Image.FromFile(png))
             {
                 Assert.Equal(new Size(320, 480), image.Size);
-                Assert.Equal(Color.FromArgb(255, 0, 0, 0), ((Bitmap)image).GetPixel(10, 10));
+                Assert.Equal(Color.FromArgb(255, 255, 0, 0), ((Bitmap)image).GetPixel(50, 400));
+                Assert.Equal(Color.FromArgb(255, 0, 255, 0), ((Bitmap)image).GetPixel(160, 400));
+                Assert.Equal(Color.FromArgb(255, 0, 0, 255), ((Bitmap)image).GetPixel(270, 400));
             }
         }
 
@@ -283,12 +285,10 @@ namespace TotalAndDroid.Tests
             var settings = typeof(TotalAndDroidFsService).Assembly.GetType("TotalAndDroid.Properties.Settings").GetProperty("Default").GetValue(null);
             settings.GetType().GetProperty("LastUpdateCheckDate").SetValue(settings, DateTime.MinValue);
             this.fixture.VersionFile = "9.9.9.9\r\nfaster transfers";
-            int requests = this.fixture.SiteRequests.Count;
             this.service.Initialize(1, (s, t, p) => false, (type, text) => this.log.Add(text), this.Request);
             try
             {
                 Assert.True(SpinWait.SpinUntil(() => this.service.VersionService.ExistNewVersion, 10000));
-                Assert.Contains("version.txt", this.fixture.SiteRequests[requests]);
                 Assert.Contains(this.service.GetFileSystemInfos(@"\"), i => i.Name == "New Version.txt");
                 string notes = Path.Combine(this.dir, "notes.txt");
                 Assert.Equal(FileOperationResult.Ok, this.service.GetFile(@"\New Version.txt", notes));

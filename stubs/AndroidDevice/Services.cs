@@ -1,5 +1,5 @@
 // Stands in for adbd's services: shell:[CMD] (this machine's /bin/sh with tools/ first on PATH), sync: on this
-// machine's files, framebuffer: (a blank RGB565 screen), remount:, root:, reboot:[TARGET] (only logged).
+// machine's files, framebuffer: (an RGB565 screen of three upright bands, red, green and blue), remount:, root:, reboot:[TARGET] (only logged).
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -103,7 +103,16 @@ namespace AndroidDevice
             var header = new MemoryStream();
             Put(new BinaryWriter(header), string.Empty, 1, 16, size, (uint)Program.Width, (uint)Program.Height, 11, 5, 0, 5, 5, 6, 0, 0);
             stream.Write(header.ToArray());
-            stream.Write(new byte[size]);
+            var pixels = new byte[size];
+            for (int i = 0; i < Program.Width * Program.Height; i++)
+            {
+                int band = i % Program.Width * 3 / Program.Width;
+                int color = band == 0 ? 0xF800 : band == 1 ? 0x07E0 : 0x001F;
+                pixels[2 * i] = (byte)color;
+                pixels[2 * i + 1] = (byte)(color >> 8);
+            }
+
+            stream.Write(pixels);
             stream.Close();
         }
 
