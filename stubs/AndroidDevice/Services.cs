@@ -1,5 +1,6 @@
 // Stands in for adbd's services: shell:[CMD] (this machine's /bin/sh with tools/ first on PATH), sync: on this
-// machine's files, framebuffer: (an RGB565 screen of three upright bands, red, green and blue), remount:, root:, reboot:[TARGET] (only logged).
+// machine's files, framebuffer: (an RGB565 screen of three upright bands, red, green and blue), remount:, root:,
+// reboot:[TARGET] (only logged).
 using System;
 using System.Diagnostics;
 using System.IO;

@@ -46,8 +46,9 @@ namespace MakerSite
                 string url = request.Length > 1 ? request[1] : "/";
                 string path = Uri.IsWellFormedUriString(url, UriKind.Absolute) ? new Uri(url).AbsolutePath : url.Split('?')[0];
                 string file = Path.Combine(folder, Uri.UnescapeDataString(path).TrimStart('/'));
-                byte[] body = File.Exists(file) ? File.ReadAllBytes(file) : Encoding.ASCII.GetBytes("Not Found");
-                string status = File.Exists(file) ? "200 OK" : "404 Not Found";
+                bool found = File.Exists(file);
+                byte[] body = found ? File.ReadAllBytes(file) : Encoding.ASCII.GetBytes("Not Found");
+                string status = found ? "200 OK" : "404 Not Found";
                 byte[] head = Encoding.ASCII.GetBytes("HTTP/1.0 " + status + "\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
                 stream.Write(head, 0, head.Length);
                 stream.Write(body, 0, body.Length);

@@ -94,7 +94,7 @@ namespace TotalCommander
                         bool directory = (findData.dwFileAttributes & 0x10) != 0;
                         long size = ((long)findData.nFileSizeHigh << 32) | findData.nFileSizeLow;
                         DateTime time = findData.ftLastWriteTime.dwHighDateTime == uint.MaxValue ? DateTime.MinValue : (DateTime)findData.ftLastWriteTime;
-                        Console.WriteLine("{0,-16} {1,12} {2}", time == DateTime.MinValue ? "" : time.ToString("yyyy-MM-dd HH:mm"), directory && size == 0 ? "<DIR>" : (directory ? "<DIR> " : string.Empty) + size, findData.cFileName);
+                        Console.WriteLine("{0,-16} {1,12} {2}", time == DateTime.MinValue ? "" : time.ToString("yyyy-MM-dd HH:mm"), directory ? "<DIR>" + (size > 0 ? " " + size : string.Empty) : size.ToString(), findData.cFileName);
                     }
                     while (plugin.NetFsFindNext(handle, ref findData, ++operationId));
                     plugin.NetFsFindClose(handle, ++operationId);
