@@ -212,6 +212,7 @@ namespace TotalAndDroid.Tests
         {
             File.WriteAllText(Path.Combine(this.dir, "shown.txt"), "x");
             Assert.Contains("shown.txt", this.devices.ExecuteCustomShellCommandAsync(this.device, "ls " + this.dir).Result);
+            Assert.Contains("no-line-end", this.devices.ExecuteCustomShellCommandAsync(this.device, "printf no-line-end").Result);
         }
 
         [Fact]

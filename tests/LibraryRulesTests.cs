@@ -1,11 +1,19 @@
 namespace TotalAndDroid.Tests
 {
+    using System;
+    using System.IO;
     using System.Linq;
+    using System.Net;
+    using System.Net.Sockets;
     using System.Threading;
+    using System.Threading.Tasks;
     using AdbByClr;
+    using AdbByClr.BufferPoolService;
     using AdbByClr.Communication;
     using AdbByClr.Device;
     using AdbByClr.FileSystem;
+    using AdbByClr.Sync;
+    using TotalByClr.Server.Interface.Unix;
     using Xunit;
 
     public class LibraryRulesTests
@@ -54,6 +62,126 @@ namespace TotalAndDroid.Tests
             Assert.Equal(12, progress.Total);
             Assert.Equal(12, progress.Done);
             Assert.Equal(OperationResult.Success, receiver.CompleteAdding().Result);
+        }
+
+        [Fact]
+        public void ReplyReadsEndWhenTheServerClosesEarly()
+        {
+            Assert.False(Within(() => PeerChannel("OK").ReadAdbReplyAsync()).IOSuccess);
+            Assert.Equal(string.Empty, Within(() => PeerChannel("00").ReadToEndWithLenghtPrefix()));
+            Assert.Equal("ab", Within(() => PeerChannel("0005ab").ReadToEndWithLenghtPrefix()));
+        }
+
+        [Fact]
+        public void ListStatPullAndPushEndWhenTheDeviceCloses()
+        {
+            var device = new DeviceInfo("closing", "device");
+            string local = Path.GetTempFileName();
+            try
+            {
+                Assert.IsType<InvalidOperationException>(Fault(() => Files("OKAYOKAYDENT\x01\x02").GetFileEntriesStatInternal(device, "/x", CancellationToken.None)));
+                Assert.IsType<InvalidOperationException>(Fault(() => Files("OKAYOKAYDENT" + new string('\0', 12) + "\x05\0\0\0ab").GetFileEntriesStatInternal(device, "/x", CancellationToken.None)));
+                Assert.IsType<InvalidOperationException>(Fault(() => Files("OKAYOKAYSTAT\0\0").GetFileEntryAsync(device, "/x")));
+                Assert.True(Within(() => Sync("OKAYOKAYDATA\x0a\0\0\0abc").PullFile(device, "/x", local, CancellationToken.None, new System.Progress<int>())).Is(SyncOperationResult.ReadError));
+                Assert.True(Within(() => Sync("OKAYOKAYDA").PullFile(device, "/x", local, CancellationToken.None, new System.Progress<int>())).Is(SyncOperationResult.ReadError));
+                Assert.True(Within(() => Sync("OKAYOKAY").PushFile(device, local, "/x", CancellationToken.None, new System.Progress<int>())).Is(SyncOperationResult.ReadError));
+            }
+            finally
+            {
+                File.Delete(local);
+            }
+        }
+
+        [Fact]
+        public void CanceledListingStillCompletesItsEntries()
+        {
+            var cancel = new CancellationTokenSource();
+            cancel.Cancel();
+            var receiver = new FileListingReceiver(null, cancel.Token);
+            receiver.AddLine("-rw-r--r-- 1 root root 5 2020-01-01 00:00 a.txt");
+            Assert.Equal(OperationResult.Canceled, Within(() => receiver.CompleteAdding()));
+            Assert.Empty(receiver.FileEntires);
+        }
+
+        [Fact]
+        public void LinkListingLineGivesNameAndTarget()
+        {
+            var match = FileSystemConstants.FileListingRegEx.Match("lrwxrwxrwx 1 root root 21 2020-01-01 00:00 sdcard -> /storage/emulated/0");
+            Assert.Equal("sdcard", match.Groups["name"].Value);
+            Assert.Equal("/storage/emulated/0", match.Groups["link"].Value);
+        }
+
+        [Fact]
+        public void GroupReadWriteModeIsReadAndWriteOfTheGroup()
+        {
+            Assert.Equal("---rw----", new UnixFilePermissions(UnixFilePermissionsMode.ReadWriteGroup).ToString());
+        }
+
+        private static T Within<T>(Func<Task<T>> call)
+        {
+            var task = Task.Run(call); // a read that never ends keeps a thread, not the test
+            Assert.True(task.Wait(5000), "still waiting after 5 s");
+            return task.Result;
+        }
+
+        private static Exception Fault(Func<Task> call)
+        {
+            var task = Task.Run(call);
+            Assert.True(task.ContinueWith(t => { }).Wait(5000), "still waiting after 5 s");
+            return task.Exception.InnerException;
+        }
+
+        /// <summary>
+        /// A channel to a server that sends these bytes, then closes its side.
+        /// </summary>
+        private static IAdbChannel PeerChannel(string script)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var endpoint = (IPEndPoint)listener.LocalEndpoint;
+            listener.AcceptSocketAsync().ContinueWith(t =>
+            {
+                listener.Stop();
+                using (var socket = t.Result)
+                {
+                    socket.Send(script.Select(c => (byte)c).ToArray());
+                    socket.Shutdown(SocketShutdown.Send);
+                    var rest = new byte[4096];
+                    while (socket.Receive(rest) > 0)
+                    {
+                    }
+                }
+            });
+            var channel = new AdbChannel(new AdbSocket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp), BuffersPoolServiceServiceFactory.CreateService(), true);
+            channel.OpenAsync(endpoint).Wait();
+            return channel;
+        }
+
+        private static FileSystemService Files(string script)
+        {
+            var communication = new PeerCommunication(script);
+            return new FileSystemService(communication, new SyncService(communication, new AdbByClr.Sync.FileSystem(), BuffersPoolServiceServiceFactory.CreateService()), BuffersPoolServiceServiceFactory.CreateService());
+        }
+
+        private static SyncService Sync(string script)
+        {
+            return new SyncService(new PeerCommunication(script), new AdbByClr.Sync.FileSystem(), BuffersPoolServiceServiceFactory.CreateService());
+        }
+
+        private class PeerCommunication : CommunicationService
+        {
+            private readonly string script;
+
+            public PeerCommunication(string script)
+                : base(BuffersPoolServiceServiceFactory.CreateService())
+            {
+                this.script = script;
+            }
+
+            public override Task<IAdbChannel> CreateChannelAsync()
+            {
+                return Task.FromResult(PeerChannel(this.script));
+            }
         }
 
         private class Progress : ITotalProgress<int>

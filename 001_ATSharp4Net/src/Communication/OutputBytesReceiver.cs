@@ -6,6 +6,7 @@ namespace AdbByClr.Communication {
     public class OutputBytesReceiver: IOutputBytesReceiver {
         private readonly IOutputLinesReceiver linesReceiver;
         private readonly StringBuilder buffer = new StringBuilder();
+        private readonly Decoder decoder = Constants.DefaultAdbEncoding.GetDecoder();
 
         public OutputBytesReceiver(IOutputLinesReceiver linesreceiver) {
             linesReceiver = linesreceiver;
@@ -13,12 +14,18 @@ namespace AdbByClr.Communication {
 
         public virtual void AddOutput(byte[] data, int offset, int length) {
             if (length == 0) {
+                // the stream ended: its last line has no line end
+                if (!String.IsNullOrWhiteSpace(buffer.ToString())) {
+                    linesReceiver.AddLine(buffer.ToString());
+                }
+                buffer.Clear();
                 return;
             }
             if (offset > data.Length) {
                 throw new InvalidOperationException("Offset is beyond the end of the data.");
             }
-            string text = Constants.DefaultAdbEncoding.GetString(data, offset, length);
+            char[] chars = new char[decoder.GetCharCount(data, offset, length)];
+            string text = new string(chars, 0, decoder.GetChars(data, offset, length, chars, 0));
             if (String.IsNullOrEmpty(text)) {
                 return;
             }
@@ -28,7 +35,7 @@ namespace AdbByClr.Communication {
                  index = buffer.ToString().IndexOf(Environment.NewLine)) {
                 string line = buffer.ToString(0, index);
                 buffer.Remove(0, index + Environment.NewLine.Length);
-                if (!String.IsNullOrEmpty(line) || !String.IsNullOrWhiteSpace(line)) {
+                if (!String.IsNullOrEmpty(line) && !String.IsNullOrWhiteSpace(line)) {
                     linesReceiver.AddLine(line);
                 }
             }

@@ -375,9 +375,9 @@ namespace AdbByClr.Device
                 }
 
                 SreenshotOutputBytesReceiver receiver = new SreenshotOutputBytesReceiver(cancelToken, progress);
-                await channel.ExecuteCommandGetRawBytesAsync(DeviceServiceConstants.CaptureScreenCommand, CancellationToken.None, receiver);
+                OperationResult result = await channel.ExecuteCommandGetRawBytesAsync(DeviceServiceConstants.CaptureScreenCommand, cancelToken, receiver);
 
-                DeviceImageReply imageReply = new DeviceImageReply(OperationResult.Success);
+                DeviceImageReply imageReply = new DeviceImageReply(result);
                 imageReply.Width = receiver.Width;
                 imageReply.Height = receiver.Height;
                 imageReply.Image = receiver.Buffer.ToArray();

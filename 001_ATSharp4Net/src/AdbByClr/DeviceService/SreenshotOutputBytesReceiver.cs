@@ -64,7 +64,7 @@ namespace AdbByClr.Device
 
         public Task<OperationResult> CompleteAdding()
         {
-            return Task.FromResult(this.cancelToken.IsCancellationRequested ? OperationResult.Canceled : OperationResult.Success);
+            return Task.FromResult(this.cancelToken.IsCancellationRequested ? OperationResult.Canceled : this.Finished ? OperationResult.Success : OperationResult.Failed);
         }
     }
 }

@@ -8,6 +8,7 @@ namespace AdbByClr.FileSystem
     {
         IOutputLinesReceiver linesReceiver;
         StringBuilder buffer = new StringBuilder();
+        Decoder decoder = Constants.DefaultAdbEncoding.GetDecoder();
         
         public FileListingBytesReceiver ( IOutputLinesReceiver linesreceiver)
         {
@@ -16,7 +17,8 @@ namespace AdbByClr.FileSystem
 
         public void AddOutput(byte[] data, int offset, int length)
         {
-            var line = Constants.DefaultAdbEncoding.GetString(data, offset, length);
+            var chars = new char[decoder.GetCharCount(data, offset, length)];
+            var line = new string(chars, 0, decoder.GetChars(data, offset, length, chars, 0));
             if (string.IsNullOrEmpty(line)) return;
 
             var idx = line.LastIndexOf(System.Environment.NewLine);
@@ -39,6 +41,8 @@ namespace AdbByClr.FileSystem
 
         public Task<OperationResult> CompleteAdding()
         {
+            if (buffer.Length > 0)
+                linesReceiver.AddLine(buffer.ToString());
             return linesReceiver.CompleteAdding();
         }
     }

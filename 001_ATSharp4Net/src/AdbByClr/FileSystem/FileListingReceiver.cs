@@ -45,8 +45,15 @@ namespace AdbByClr.FileSystem
 
         public async Task<OperationResult> CompleteAdding ()
         {
-            if( parseTasks.Count > 0)
-                await Task.WhenAll(parseTasks.ToArray());
+            try
+            {
+                if( parseTasks.Count > 0)
+                    await Task.WhenAll(parseTasks.ToArray());
+            }
+            catch (TaskCanceledException)
+            {
+                // parse tasks not started before the cancellation
+            }
             fileEntries.CompleteAdding();
             return cancellationToken.IsCancellationRequested ? OperationResult.Canceled : OperationResult.Success;
         }

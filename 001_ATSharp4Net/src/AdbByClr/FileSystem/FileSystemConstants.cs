@@ -10,7 +10,7 @@ namespace AdbByClr.FileSystem
 
         public static readonly string FILE_SEPARATOR = "/";
 
-        public static readonly Regex FileListingRegEx = new Regex(LS_PATTERN_EX, RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Compiled | RegexOptions.IgnorePatternWhitespace);
+        public static readonly Regex FileListingRegEx = new Regex(LS_PATTERN_EX, RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Compiled);
 
         public static readonly string RemoveDirectoryCommand = "rmdir \"{0}\"";
 

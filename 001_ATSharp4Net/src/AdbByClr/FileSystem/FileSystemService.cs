@@ -44,7 +44,7 @@ namespace AdbByClr.FileSystem
             {
                 FileEntrySizeLinesReceiver rawDataReceiver = new FileEntrySizeLinesReceiver(path);
                 var rawDataConverter = new InteractiveShellBytesReceiver(rawDataReceiver);
-                OperationResult result = await channel.ExecuteInteractiveShellCommandGetRawBytesAsync(string.Format(FileSystemConstants.GetFileEntrySizeCommand, escapedPath), CancellationToken.None, rawDataConverter);
+                OperationResult result = await channel.ExecuteInteractiveShellCommandGetRawBytesAsync(string.Format(FileSystemConstants.GetFileEntrySizeCommand, escapedPath), cancelToken, rawDataConverter);
                 if (result != OperationResult.Success)
                 {
                     return new StatOperationReply(result, rawDataReceiver.Lines);
@@ -114,7 +114,7 @@ namespace AdbByClr.FileSystem
 
                     FilePermissionsMode permMode = FileTypeModeHelper.GetFilePermissionsMode(reply.Mode);
 
-                    FileEntry fileentry = new FileEntry(deviceInfo, path, LinuxPath.GetFileName(path), fileType, false);
+                    FileEntry fileentry = new FileEntry(deviceInfo, LinuxPath.Combine(path, ".."), LinuxPath.GetFileName(path), fileType, false);
                     fileentry.Date = dateTime;
                     fileentry.Size = reply.Size;
                     fileentry.Permissions = new FilePermissions(permMode);
@@ -393,6 +393,11 @@ namespace AdbByClr.FileSystem
                 while (totalSize > 0)
                 {
                     int length = await channel.ReadAsync(bytes, totalRead, totalSize);
+                    if (length == 0)
+                    {
+                        return new ListAdbReply();
+                    }
+
                     totalSize -= length;
                     totalRead += length;
                 }
@@ -417,6 +422,12 @@ namespace AdbByClr.FileSystem
                 while (totalSize > 0)
                 {
                     int length = await channel.ReadAsync(bytes, totalRead, totalSize);
+                    if (length == 0)
+                    {
+                        reply.IOSuccess = false;
+                        return reply;
+                    }
+
                     totalSize -= length;
                     totalRead += length;
                 }
@@ -437,6 +448,12 @@ namespace AdbByClr.FileSystem
                 while (totalSize > 0)
                 {
                     int length = await channel.ReadAsync(nameBytes, totalRead, totalSize);
+                    if (length == 0)
+                    {
+                        reply.IOSuccess = false;
+                        return reply;
+                    }
+
                     totalSize -= length;
                     totalRead += length;
                 }
@@ -465,6 +482,11 @@ namespace AdbByClr.FileSystem
                 while (totalSize > 0)
                 {
                     int length = await channel.ReadAsync(bytes, totalRead, totalSize);
+                    if (length == 0)
+                    {
+                        throw new InvalidOperationException("The connection closed before the whole STAT reply came");
+                    }
+
                     totalSize -= length;
                     totalRead += length;
                 }

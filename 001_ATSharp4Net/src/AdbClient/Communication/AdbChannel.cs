@@ -131,6 +131,12 @@ namespace AdbByClr.Communication
             while (length > 0)
             {
                 int read = await this.ReadAsync(data, index, length).ConfigureAwait(false);
+                if (read == 0)
+                {
+                    // the connection closed before the whole reply came
+                    return new AdbReply();
+                }
+
                 length -= read;
                 index += read;
             }
@@ -159,6 +165,11 @@ namespace AdbByClr.Communication
             while (length > 0)
             {
                 int read = await this.ReadAsync(reply, index, length).ConfigureAwait(false);
+                if (read == 0)
+                {
+                    return res;
+                }
+
                 length -= read;
                 index += read;
             }
@@ -189,6 +200,11 @@ namespace AdbByClr.Communication
             while (len > 0)
             {
                 count = await this.ReadAsync(fullMessage, offset, len).ConfigureAwait(false);
+                if (count == 0)
+                {
+                    break;
+                }
+
                 message.Append(AdbChannel.DefaultAdbEncodingGetString(fullMessage, offset, count));
                 len -= count;
                 offset += count;
@@ -393,7 +409,7 @@ namespace AdbByClr.Communication
 
             try
             {
-                result = Encoding.Default.GetString(bytes);
+                result = Constants.DefaultAdbEncoding.GetString(bytes);
             }
             catch (DecoderFallbackException decodingEx)
             {
@@ -409,7 +425,7 @@ namespace AdbByClr.Communication
 
             try
             {
-                result = Encoding.Default.GetString(bytes, offset, count);
+                result = Constants.DefaultAdbEncoding.GetString(bytes, offset, count);
             }
             catch (DecoderFallbackException decodingEx)
             {

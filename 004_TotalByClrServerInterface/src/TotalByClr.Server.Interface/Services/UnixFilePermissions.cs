@@ -15,7 +15,7 @@ namespace TotalByClr.Server.Interface.Unix
         ExeGroup = 0x000008,
         WriteGroup = 0x000010,
         ReadGroup = 0x000020,
-        ReadWriteGroup = 0x000060,
+        ReadWriteGroup = ReadGroup | WriteGroup,
         ReadWriteExecuteGroup = ReadGroup | WriteGroup | ExeGroup,
         ExeUser = 0x000040,
         WriteUser = 0x000080,

@@ -168,6 +168,11 @@ namespace AdbByClr.Sync
             while (bytesToReceive > 0)
             {
                 int syncBytesReceived = await adbChannel.ReadAsync(buffer, bytesReceived, bytesToReceive);
+                if (syncBytesReceived == 0)
+                {
+                    return new AdbReply();
+                }
+
                 bytesToReceive -= syncBytesReceived;
                 bytesReceived += syncBytesReceived;
             }
@@ -190,6 +195,11 @@ namespace AdbByClr.Sync
                     while (bytesToReceive > 0)
                     {
                         int syncBytesReceived = await adbChannel.ReadAsync(buffer, bytesReceived, bytesToReceive);
+                        if (syncBytesReceived == 0)
+                        {
+                            return new AdbReply();
+                        }
+
                         bytesToReceive -= syncBytesReceived;
                         bytesReceived += syncBytesReceived;
                     }
@@ -329,6 +339,10 @@ namespace AdbByClr.Sync
                             {
                                 // Download data
                                 var blockSize = await adbChannel.ReadAsync(buffer, 0, size);
+                                if (blockSize == 0)
+                                {
+                                    return SyncOperationResult.ReadError;
+                                }
 
                                 // Write file
                                 await fs.WriteAsync(buffer, 0, blockSize);
@@ -397,6 +411,11 @@ namespace AdbByClr.Sync
             while (bytesToReceive > 0)
             {
                 var syncBytesReceived = await adbChannel.ReadAsync(buffer, bytesReceived, bytesToReceive);
+                if (syncBytesReceived == 0)
+                {
+                    return new SyncAdbReply();
+                }
+
                 bytesToReceive -= syncBytesReceived;
                 bytesReceived += syncBytesReceived;
             }
