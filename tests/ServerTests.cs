@@ -78,6 +78,11 @@ namespace TotalAndDroid.Tests
             Assert.Equal(0, this.server.NetFsFindClose(handle, ++this.operationId));
             Assert.False(this.server.NetFsFindNext(handle, ref findData, ++this.operationId)); // closed before its second entry
             Assert.Equal(18, this.server.NetFsFindFirst(this.Remote(Path.Combine(this.dir, "sub")), ref findData, ++this.operationId));
+            long open = this.server.NetFsFindFirst(this.Remote(this.dir), ref findData, ++this.operationId);
+            long nested = this.server.NetFsFindFirst(this.Remote(this.dir), ref findData, ++this.operationId);
+            Assert.DoesNotContain(nested, new long[] { 2, 18 }); // a listing while another is open is no failed search
+            this.server.NetFsFindClose(nested, ++this.operationId);
+            this.server.NetFsFindClose(open, ++this.operationId);
         }
 
         [Fact]
@@ -94,6 +99,8 @@ namespace TotalAndDroid.Tests
             Assert.Equal("one", File.ReadAllText(remote));
             Assert.Equal(0, this.Put(local, remote, 1));
             Assert.Equal("two", File.ReadAllText(remote));
+            Assert.Equal(4, this.Put(local, "/[Device]/put.txt", 5));
+            Assert.True(File.Exists(local)); // a failed move keeps its source
             Assert.Equal(0, this.Put(local, remote + ".moved", 4));
             Assert.False(File.Exists(local));
             Assert.Equal("two", File.ReadAllText(remote + ".moved"));

@@ -166,6 +166,8 @@ namespace TotalAndDroid.Tests
                 Assert.Equal(FileOperationResult.Ok, this.service.Move(target, this.Remote("e.txt"), FileMode.CreateNew, info));
                 Assert.False(File.Exists(Path.Combine(this.dir, "d.txt")));
                 Assert.Equal("between", File.ReadAllText(Path.Combine(this.dir, "e.txt")));
+                Assert.Equal(FileOperationResult.Ok, this.service.Move(this.Remote("e.txt"), other + this.Remote("f.txt").Substring(this.Device.Length)));
+                Assert.Equal("between", File.ReadAllText(Path.Combine(this.dir, "f.txt")));
             }
             finally
             {
@@ -310,6 +312,8 @@ namespace TotalAndDroid.Tests
         {
             this.service.GetFileSystemInfos(@"\");
             Assert.Equal("[No Files]", this.service.GetFileSystemInfos(@"\NOSUCHDEVICE\x").Single().Name);
+            Assert.Equal(FileOperationResult.ReadError, this.service.Move(@"\NOSUCHDEVICE\x", this.Remote("x")));
+            Assert.Equal(FileOperationResult.ReadError, this.service.Copy(@"\NOSUCHDEVICE\x", this.Remote("x"), FileMode.CreateNew, null));
             Assert.False(this.service.CreateDirectory(this.Device + @"\[Device]\x"));
             Assert.Equal(FileOperationResult.WriteError, this.service.PutFile(this.Local("p.txt", "p"), this.Device + @"\[Device]\p.txt"));
             Assert.Equal(FileOperationResult.LocalFileNotFound, this.service.PutFile(Path.Combine(this.dir, "none"), this.Remote("none")));

@@ -350,10 +350,12 @@ namespace TotalAndDroid.FileSystem
 
                 // Start the server locally.
                 var si = new ProcessStartInfo(adb, "start-server");
-                var process = Process.Start(si);
-                if (!process.WaitForExit((int)TimeSpan.FromSeconds(15).TotalMilliseconds))
+                using (var process = Process.Start(si))
                 {
-                    throw new InvalidOperationException("Start of ADB server exceeded timeout.");
+                    if (!process.WaitForExit((int)TimeSpan.FromSeconds(15).TotalMilliseconds))
+                    {
+                        throw new InvalidOperationException("Start of ADB server exceeded timeout.");
+                    }
                 }
             }
 
@@ -382,7 +384,7 @@ namespace TotalAndDroid.FileSystem
                 if (!this.serialNumberToDevice.TryGetValue(serialNumber, out device))
                 {
                     // maybe, it is a TCP/IP device
-                    this.ConnectDeviceTCPIP(path.Trim('\\'));
+                    this.ConnectDeviceTCPIP(serialNumber.Trim('\\'));
                     this.UpdateDevices();
                     if (!this.serialNumberToDevice.TryGetValue(serialNumber, out device))
                     {
@@ -753,7 +755,7 @@ namespace TotalAndDroid.FileSystem
 
                 // Determine the file entry to initialize the creation date for the Windows file, no matter whether the copy was successful.
                 var cancellationTokenSource2 = new CancellationTokenSource();
-                var syncMonitor2 = new FileOperationSyncMonitor(remotePath, localPath, remoteFileSystemInfo.Length, cancellationTokenSource2, this.progressCallback);
+                var syncMonitor2 = new FileOperationSyncMonitor(remotePath, localPath, remoteFileSystemInfo != null ? remoteFileSystemInfo.Length : 0L, cancellationTokenSource2, this.progressCallback);
                 var reply = this.SyncService.PullFile(device, devicePath, localPath, cancellationTokenSource2.Token, syncMonitor2).Result;
                 if (reply.IsSuccess && fileEntry != null)
                 {
@@ -894,8 +896,7 @@ namespace TotalAndDroid.FileSystem
                             result = this.PutFile(tempFile, targetPath, fileMode, FileExistenceHint.None);
                             if (result == FileOperationResult.Ok)
                             {
-                                this.DeleteFile(sourcePath);
-                                return FileOperationResult.Ok;
+                                return this.DeleteFile(sourcePath) ? FileOperationResult.Ok : FileOperationResult.ReadError;
                             }
                         }
                     }
@@ -926,9 +927,11 @@ namespace TotalAndDroid.FileSystem
                     this.logMessageCallback(LogMessageType.ImportantError, string.Format("Unable to move '{0}' to '{1}'. Reason: {2}.", sourceDevicePath, targetDevicePath, r.Message));
                     return FileOperationResult.NotSupported;
                 }
+
+                return FileOperationResult.Ok;
             }
 
-            return FileOperationResult.Ok;
+            return FileOperationResult.ReadError;
         }
 
         /// <summary>
@@ -1017,9 +1020,11 @@ namespace TotalAndDroid.FileSystem
                     this.logMessageCallback(LogMessageType.ImportantError, string.Format("Unable to copy '{0}' to '{1}'. Reason: {2}.", sourceDevicePath, targetDevicePath, r.Message));
                     return FileOperationResult.NotSupported;
                 }
+
+                return FileOperationResult.Ok;
             }
 
-            return FileOperationResult.Ok;
+            return FileOperationResult.ReadError;
         }
 
         /// <summary>
@@ -1629,7 +1634,7 @@ namespace TotalAndDroid.FileSystem
                 {
                     var entryPath = selection.Remove(0, selection.IndexOf(path) + 1);
                     entryPath = this.GetDevicePath(entryPath);
-                    var reply = this.FileSystemService.RemoveDirectory(device, entryPath).Result;
+                    var reply = this.FileSystemService.RemoveFile(device, entryPath).Result;
                     if (!reply.IsSuccess)
                     {
                         succeedAll = false;

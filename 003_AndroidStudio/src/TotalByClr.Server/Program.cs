@@ -36,7 +36,7 @@ namespace TotalByClr.Server
                 {
                     if (!RegistrationHelper.IsProcessElevated())
                     {
-                        StartElevatedProcess(args, true);
+                        result = StartElevatedProcess(args, true);
                         return;
                     }
 
@@ -74,8 +74,7 @@ namespace TotalByClr.Server
                 {
                     if (!RegistrationHelper.IsProcessElevated())
                     {
-                        StartElevatedProcess(args, false);
-                        Environment.Exit(0);
+                        Environment.Exit(StartElevatedProcess(args, false));
                     }
 
                     if (!RegistrationHelper.IsRunAsAdmin())
@@ -136,7 +135,7 @@ namespace TotalByClr.Server
             }
         }
 
-        static void StartElevatedProcess(string[] args, bool registration)
+        static int StartElevatedProcess(string[] args, bool registration)
         {
             try
             {
@@ -154,6 +153,8 @@ namespace TotalByClr.Server
                 {
                     throw new InvalidOperationException(StringTable.GetString(557331851));
                 }
+
+                return process.ExitCode;
             }
             catch (Exception)
             {
@@ -162,6 +163,8 @@ namespace TotalByClr.Server
                 {
                     Console.WriteLine(StringTable.GetString(557332082));
                 }
+
+                return -1;
             }
         }
 

@@ -52,6 +52,7 @@ namespace TotalAndDroid.FileSystem
 			return webClient.DownloadDataTaskAsync(new Uri(VersionFile))
 				.ContinueWith(async t =>
 				{
+					webClient.Dispose();
 					if (t.IsFaulted)
 					{
 						Logger.LogException(LogLevel.Error, t.Exception.Flatten());
@@ -72,7 +73,7 @@ namespace TotalAndDroid.FileSystem
 						string releaseNotes = await reader.ReadToEndAsync();
 						this.SaveVersion(version, releaseNotes);
 					}
-				});
+				}).Unwrap();
 		}
 
 		/// <summary>

@@ -110,10 +110,9 @@ namespace TotalAndDroid.Interactivity
                 {
                 if (Clipboard.ContainsData("FileDrop"))
                 {
-                    var paths = Clipboard.GetData("FileDrop") as string;
-                    if (!string.IsNullOrEmpty(paths))
-                        selectedFiles = paths.Split(Environment.NewLine.ToCharArray(),
-                                                    StringSplitOptions.RemoveEmptyEntries);
+                    var paths = Clipboard.GetData("FileDrop") as string[];
+                    if (paths != null)
+                        selectedFiles = paths;
                 }
                 })();
             }

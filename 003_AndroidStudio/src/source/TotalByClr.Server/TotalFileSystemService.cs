@@ -124,6 +124,7 @@ namespace TotalByClr.Server
             try
             {
                 OperationId = operationId;
+                CryptProc = cryptProcCallback;
                 FileSystemService.NetFsSetCryptCallback(OnCryptProcEvent, CryptoNr, Flags, operationId);
             }
             catch (Exception ex)
@@ -242,7 +243,7 @@ namespace TotalByClr.Server
             try
             {
                 OperationId = operationId;
-                if (OldName.Equals(NewName, StringComparison.OrdinalIgnoreCase))
+                if (OldName.Equals(NewName, StringComparison.Ordinal))
                 {
                     result = 0;
                 }

@@ -93,7 +93,7 @@ public sealed class TotalFileSystemService2 : ITotalFileSystemService
         while (!flag)
         {
             handle = Interlocked.Increment(ref lastSearchHandle);
-            flag = searches.TryAdd(handle, enumerator);
+            flag = handle != 2 && handle != 18 && searches.TryAdd(handle, enumerator); // 2 and 18 answer a failed search
         }
 
         var num = handle;
@@ -222,7 +222,7 @@ public sealed class TotalFileSystemService2 : ITotalFileSystemService
                 return 5;
             }
 
-            var flag3 = FlagExtensions.HasFlag(copyFlags, 4);
+            var flag3 = FlagExtensions.HasFlag(copyFlags, 4) && fileOperationResult == FileOperationResult.Ok;
             if (flag3)
             {
                 fileUtility.RemoveFile(localName);
@@ -261,7 +261,7 @@ public sealed class TotalFileSystemService2 : ITotalFileSystemService
                     flag2 = FlagExtensions.HasFlag(copyFlags, 2);
                     if (flag2)
                     {
-                        flag3 = fileExistence != FileExistence.Exists;
+                        flag3 = fileExistence != FileExistence.Exists && fileExistence != FileExistence.ExistsSupportsResume;
                         if (flag3)
                         {
                             return 6;
@@ -409,7 +409,7 @@ public sealed class TotalFileSystemService2 : ITotalFileSystemService
 
         if (verb.StartsWith(StringTable.GetString(557331684), StringComparison.OrdinalIgnoreCase))
         {
-            argument = verb.Replace(StringTable.GetString(557331600), string.Empty);
+            argument = verb.Substring(Math.Min(verb.Length, StringTable.GetString(557331600).Length));
             return ExecutionVerbs.Chmod;
         }
 
@@ -419,7 +419,7 @@ public sealed class TotalFileSystemService2 : ITotalFileSystemService
             return ExecutionVerbs.Unknown;
         }
 
-        argument = verb.Replace(StringTable.GetString(557331599), string.Empty);
+        argument = verb.Substring(StringTable.GetString(557331599).Length);
         return ExecutionVerbs.Quote;
     }
 
