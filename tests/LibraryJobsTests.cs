@@ -90,6 +90,14 @@ namespace TotalAndDroid.Tests
             Assert.True(this.files.Exists(this.device, file).Result.Is(OperationResult.Exists));
             Assert.True(this.files.Exists(this.device, file + ".missing").Result.Is(OperationResult.NotFound));
             Assert.Null(this.files.GetFileEntryAsync(this.device, file + ".missing").Result);
+            string big = Path.Combine(this.dir, "big.bin");
+            using (var stream = File.Create(big))
+            {
+                stream.SetLength(3L << 30); // sparse: no disk space taken
+            }
+
+            Assert.Equal(3L << 30, this.files.GetFileEntryAsync(this.device, big).Result.Size);
+            Assert.Equal(3L << 30, this.files.GetFileEntriesStatInternal(this.device, this.dir, CancellationToken.None).Result.Single(e => e.Name == "big.bin").Size);
         }
 
         [Fact]

@@ -73,7 +73,7 @@ namespace TotalAndDroid.Tests
         }
 
         [Fact]
-        public void ListStatPullAndPushEndWhenTheDeviceCloses()
+        public void ListStatShellPullAndPushEndWhenTheDeviceCloses()
         {
             var device = new DeviceInfo("closing", "device");
             string local = Path.GetTempFileName();
@@ -82,6 +82,7 @@ namespace TotalAndDroid.Tests
                 Assert.IsType<InvalidOperationException>(Fault(() => Files("OKAYOKAYDENT\x01\x02").GetFileEntriesStatInternal(device, "/x", CancellationToken.None)));
                 Assert.IsType<InvalidOperationException>(Fault(() => Files("OKAYOKAYDENT" + new string('\0', 12) + "\x05\0\0\0ab").GetFileEntriesStatInternal(device, "/x", CancellationToken.None)));
                 Assert.IsType<InvalidOperationException>(Fault(() => Files("OKAYOKAYSTAT\0\0").GetFileEntryAsync(device, "/x")));
+                Assert.True(Within(() => Files("OKAYOKAY# ").RemoveFile(device, "/x")).Is(OperationResult.Failed)); // the shell ends before its prompt
                 Assert.True(Within(() => Sync("OKAYOKAYDATA\x0a\0\0\0abc").PullFile(device, "/x", local, CancellationToken.None, new System.Progress<int>())).Is(SyncOperationResult.ReadError));
                 Assert.True(Within(() => Sync("OKAYOKAYDA").PullFile(device, "/x", local, CancellationToken.None, new System.Progress<int>())).Is(SyncOperationResult.ReadError));
                 Assert.True(Within(() => Sync("OKAYOKAY").PushFile(device, local, "/x", CancellationToken.None, new System.Progress<int>())).Is(SyncOperationResult.ReadError));

@@ -7,6 +7,8 @@ namespace TotalAndDroid.Tests
     using System.Drawing;
     using System.IO;
     using System.Linq;
+    using System.Net;
+    using System.Net.Sockets;
     using System.Threading;
     using AdbByClr.Communication;
     using TotalAndDroid.FileSystem;
@@ -176,6 +178,28 @@ namespace TotalAndDroid.Tests
         }
 
         [Fact]
+        public void OfflineDeviceIsListedBesideARenamedOne()
+        {
+            var silent = new TcpListener(IPAddress.Loopback, 0); // takes the connection and never answers: adb lists it offline
+            silent.Start();
+            string offline = "127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port;
+            Process.Start(new ProcessStartInfo("adb", "connect " + offline) { UseShellExecute = false, RedirectStandardOutput = true });
+            this.service.GetFileSystemInfos(@"\");
+            Assert.Equal(FileOperationResult.Ok, this.service.Move(this.Device, @"\Renamed Phone"));
+            try
+            {
+                Assert.True(SpinWait.SpinUntil(() => DeviceFixture.Adb("devices").Contains(offline + "\toffline"), 5000));
+                Assert.Contains(this.service.GetFileSystemInfos(@"\"), i => i.Name == offline);
+            }
+            finally
+            {
+                this.service.Move(@"\Renamed Phone", this.Device);
+                DeviceFixture.Adb("disconnect " + offline);
+                silent.Stop();
+            }
+        }
+
+        [Fact]
         public void RenamedDeviceKeepsItsNameInTheSettings()
         {
             this.service.GetFileSystemInfos(@"\");
@@ -317,6 +341,11 @@ namespace TotalAndDroid.Tests
             Assert.False(this.service.CreateDirectory(this.Device + @"\[Device]\x"));
             Assert.Equal(FileOperationResult.WriteError, this.service.PutFile(this.Local("p.txt", "p"), this.Device + @"\[Device]\p.txt"));
             Assert.Equal(FileOperationResult.LocalFileNotFound, this.service.PutFile(Path.Combine(this.dir, "none"), this.Remote("none")));
+            string gone = @"\NOSUCHDEVICE" + this.Remote("q.txt").Substring(this.Device.Length);
+            Assert.Equal(FileOperationResult.ReadError, this.service.Move(this.Remote("p.txt"), gone));
+            Assert.Equal(FileOperationResult.ReadError, this.service.Copy(this.Remote("p.txt"), gone, FileMode.CreateNew, null));
+            Assert.True(File.Exists(Path.Combine(this.dir, "p.txt")));
+            Assert.False(File.Exists(Path.Combine(this.dir, "q.txt")));
             string missing = Path.Combine(this.dir, "pulled.txt");
             Assert.Equal(FileOperationResult.ReadError, this.service.GetFile(this.Remote("missing.txt"), missing, FileMode.Create, new NetRemoteFileSystemInfo()));
             Assert.False(File.Exists(missing));

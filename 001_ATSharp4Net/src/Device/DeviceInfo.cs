@@ -7,6 +7,7 @@ namespace AdbByClr.Device {
 
         public DeviceInfo(string serialNumber, string state) {
             SetSerialNumber(serialNumber);
+            DeviceId = "-"; // no device id read (yet)
             State = ParseState(state);
             SetProperties(new Dictionary<string, string>());
             SetEnvironmentVariables(new Dictionary<string, string>());

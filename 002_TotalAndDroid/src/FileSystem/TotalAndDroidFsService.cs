@@ -914,6 +914,11 @@ namespace TotalAndDroid.FileSystem
                     return result;
                 }
 
+                if (!sourceSerialNumber.Equals(targetSerialNumber, StringComparison.OrdinalIgnoreCase))
+                {
+                    return FileOperationResult.ReadError; // the target device is gone
+                }
+
                 var sourceDevicePath = this.GetDevicePath(sourcePath);
                 var targetDevicePath = this.GetDevicePath(targetPath);
                 if (this.IsBadPath(sourceDevicePath, sourcePath) || this.IsBadPath(targetDevicePath, targetPath))
@@ -1005,6 +1010,11 @@ namespace TotalAndDroid.FileSystem
                     }
 
                     return result;
+                }
+
+                if (!sourceSerialNumber.Equals(targetSerialNumber, StringComparison.OrdinalIgnoreCase))
+                {
+                    return FileOperationResult.ReadError; // the target device is gone
                 }
 
                 var sourceDevicePath = this.GetDevicePath(sourcePath);
@@ -2092,7 +2102,7 @@ namespace TotalAndDroid.FileSystem
             {
                 return this.DeviceService.GetDevicesAsync().Result;
             }
-            catch (AdbException exception)
+            catch (AggregateException exception)
             {
                 this.Logger.LogException(LogLevel.Error, exception);
                 return Enumerable.Empty<DeviceInfo>();

@@ -131,7 +131,7 @@ namespace AdbByClr.Device
 
                     await this.RestartAsRootAsync(info);
                     DeviceIdReply deviceId = await this.GetDeviceIdAsync(info);
-                    info.DeviceId = deviceId.DeviceId;
+                    info.DeviceId = deviceId.DeviceId ?? info.DeviceId;
                 }
 
                 return info;

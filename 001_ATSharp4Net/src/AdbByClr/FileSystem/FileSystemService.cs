@@ -116,7 +116,7 @@ namespace AdbByClr.FileSystem
 
                     FileEntry fileentry = new FileEntry(deviceInfo, LinuxPath.Combine(path, ".."), LinuxPath.GetFileName(path), fileType, false);
                     fileentry.Date = dateTime;
-                    fileentry.Size = reply.Size;
+                    fileentry.Size = (uint)reply.Size;
                     fileentry.Permissions = new FilePermissions(permMode);
                     return fileentry;
                 }
@@ -209,7 +209,7 @@ namespace AdbByClr.FileSystem
 
                     FileEntry fileentry = new FileEntry(deviceInfo, path, reply.Name, fileType, false);
                     fileentry.Date = dateTime;
-                    fileentry.Size = reply.Size;
+                    fileentry.Size = (uint)reply.Size;
                     fileentry.Permissions = new FilePermissions(permMode);
                     if (FileSystemService.FilterFileEntryByName(fileentry.Name))
                     {

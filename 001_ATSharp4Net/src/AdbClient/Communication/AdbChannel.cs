@@ -387,8 +387,8 @@ namespace AdbByClr.Communication
 
                     if (count == 0)
                     {
-                        // ReadBytes returns 0 when the stream finished
-                        break;
+                        // the shell ended before its prompt came back
+                        return OperationResult.Failed;
                     }
                 }
             }
