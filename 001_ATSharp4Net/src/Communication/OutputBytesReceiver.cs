@@ -15,8 +15,9 @@ namespace AdbByClr.Communication {
         public virtual void AddOutput(byte[] data, int offset, int length) {
             if (length == 0) {
                 // the stream ended: its last line has no line end
-                if (!String.IsNullOrWhiteSpace(buffer.ToString())) {
-                    linesReceiver.AddLine(buffer.ToString());
+                string last = buffer.ToString();
+                if (!String.IsNullOrWhiteSpace(last)) {
+                    linesReceiver.AddLine(last);
                 }
                 buffer.Clear();
                 return;
@@ -35,7 +36,7 @@ namespace AdbByClr.Communication {
                  index = buffer.ToString().IndexOf(Environment.NewLine)) {
                 string line = buffer.ToString(0, index);
                 buffer.Remove(0, index + Environment.NewLine.Length);
-                if (!String.IsNullOrEmpty(line) && !String.IsNullOrWhiteSpace(line)) {
+                if (!String.IsNullOrWhiteSpace(line)) {
                     linesReceiver.AddLine(line);
                 }
             }
