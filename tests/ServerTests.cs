@@ -231,9 +231,9 @@ namespace TotalAndDroid.Tests
             // the first use must come from the own assembly, as in the server: a first use through reflection is
             // taken for a foreign caller, and every id then decodes to "X0X"
             Assert.Equal("OperationId", global::Strings.DecodedText);
-            var texts = File.ReadAllLines(Path.Combine(this.fixture.RepositoryRoot, "003_AndroidStudio", "StringTable.txt")).Where(l => l.Length != 0)
+            var texts = File.ReadAllLines(Path.Combine(this.fixture.RepositoryRoot, "TotalByClr.Server", "StringTable.txt")).Where(l => l.Length != 0)
                 .Select(l => l.Split(new[] { '\t' }, 2)).ToDictionary(p => int.Parse(p[0]), p => Regex.Unescape(p[1]));
-            var ids = Directory.GetFiles(Path.Combine(this.fixture.RepositoryRoot, "003_AndroidStudio", "src"), "*.cs", SearchOption.AllDirectories)
+            var ids = Directory.GetFiles(Path.Combine(this.fixture.RepositoryRoot, "TotalByClr.Server"), "*.cs", SearchOption.AllDirectories)
                 .SelectMany(f => Regex.Matches(File.ReadAllText(f), @"StringTable\.GetString\((\d+)\)").Cast<Match>()).Select(m => int.Parse(m.Groups[1].Value)).Distinct().ToList();
             Assert.Equal(55, ids.Count);
             var getString = typeof(TotalFileSystemService).Assembly.GetType("StringTable").GetMethod("GetString", BindingFlags.Static | BindingFlags.NonPublic);
