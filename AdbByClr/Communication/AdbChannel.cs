@@ -26,13 +26,13 @@ namespace AdbByClr.Communication
 
         private readonly ISocket socket;
 
-        private static readonly string PageHostString = "host:transport:";
+        private static readonly string HostTransportString = "host:transport:";
         #region IAdbChannel implementation
 
         public async Task<AdbReply> SetDeviceAsync(DeviceInfo deviceInfo)
         {
             // Select the target device
-            string request = PageHostString + deviceInfo.SerialNumber;
+            string request = HostTransportString + deviceInfo.SerialNumber;
 
             byte[] data = CreateAdbRequest(request);
             await this.WriteAsync(data).ConfigureAwait(false);
@@ -59,9 +59,9 @@ namespace AdbByClr.Communication
             }
         }
 
-        private void socketOpenEndAction(IAsyncResult x)
+        private void socketOpenEndAction(IAsyncResult asyncResult)
         {
-            this.socket.EndConnect(x);
+            this.socket.EndConnect(asyncResult);
         }
 
         public async Task CloseAsync()
@@ -189,8 +189,7 @@ namespace AdbByClr.Communication
 
             if (count == fullMessage.Length)
             {
-                res = AdbChannel.DefaultAdbEncodingGetString(fullMessage);
-                return res;
+                return AdbChannel.DefaultAdbEncodingGetString(fullMessage);
             }
 
             StringBuilder message = new StringBuilder(AdbChannel.DefaultAdbEncodingGetString(fullMessage, 0, count), len);
@@ -235,7 +234,7 @@ namespace AdbByClr.Communication
             return data;
         }
 
-        private static byte[] DefaultAdbEncodingGetBytesCount(string command)
+        private static byte[] DefaultAdbEncodingGetLineBytes(string command)
         {
             byte[] data = new byte[0];
             command = string.Format(
@@ -360,7 +359,7 @@ namespace AdbByClr.Communication
         public async Task<OperationResult> ExecuteInteractiveShellCommandGetRawBytesAsync(
             string command, CancellationToken cancelToken, IOutputBytesReceiver outputBytesReceiver)
         {
-            byte[] data = AdbChannel.DefaultAdbEncodingGetBytesCount(command);
+            byte[] data = AdbChannel.DefaultAdbEncodingGetLineBytes(command);
 
             await this.WriteAsync(data).ConfigureAwait(false);
 

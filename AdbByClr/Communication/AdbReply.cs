@@ -104,8 +104,7 @@ namespace AdbByClr.Communication
                 return false;
             }
 
-            byte[] okayMessageBytes = Constants.OkayReplyBytes;
-            return okayMessageBytes.SequenceEqual(reply.Take(Constants.OkayReply.Length));
+            return Constants.OkayReplyBytes.SequenceEqual(reply.Take(Constants.OkayReply.Length));
         }
 
         /// <summary>
@@ -121,8 +120,7 @@ namespace AdbByClr.Communication
                 return false;
             }
 
-            byte[] okayMessageBytes = Constants.FailReplyBytes;
-            return okayMessageBytes.SequenceEqual(reply.Take(Constants.FailReplyBytes.Length));
+            return Constants.FailReplyBytes.SequenceEqual(reply.Take(Constants.FailReplyBytes.Length));
         }
     }
 }

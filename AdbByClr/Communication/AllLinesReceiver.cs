@@ -61,7 +61,7 @@ namespace AdbByClr.Communication
         public virtual void AddLine(string line)
         {
             this.Lines.Add(line);
-            if (line.Length.Equals(1))
+            if (line.Length == 1)
             {
                 if (line.IndexOf(CommunicationServiceConstants.RootShellLineTerminator) == 0)
                 {

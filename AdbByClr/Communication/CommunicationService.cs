@@ -53,9 +53,9 @@ namespace AdbByClr.Communication
             var channel = await CreateChannelAsync();
             try
             {
-                var forwardCommand = string.Format(CommunicationServiceConstants.ConnectCommandRequestText, endpoint.Address.ToString(), endpoint.Port);
-                var adbRequest = AdbChannel.CreateAdbRequest(forwardCommand);
-                var sr = await channel.WriteAsync(adbRequest);
+                var connectCommand = string.Format(CommunicationServiceConstants.ConnectCommandRequestText, endpoint.Address.ToString(), endpoint.Port);
+                var adbRequest = AdbChannel.CreateAdbRequest(connectCommand);
+                await channel.WriteAsync(adbRequest);
                 var reply = await channel.ReadAdbReplyAsync();
                 if (!(reply.IOSuccess && reply.Okay))
                 {
@@ -65,8 +65,7 @@ namespace AdbByClr.Communication
                 var adbReply = await channel.ReadToEndWithLenghtPrefix();
                 _logger.LogMessage(LogLevel.Verbose, Encoding.UTF8.GetString(adbRequest));
                 _logger.LogMessage(LogLevel.Verbose, adbReply);
-                var result = adbReply.Contains(AndroidBridge.ConnectedTo);
-                if (result)
+                if (adbReply.Contains(AndroidBridge.ConnectedTo))
                 {
                     return OperationResult.Success;
                 }
@@ -99,10 +98,10 @@ namespace AdbByClr.Communication
 
         public async Task<IAdbChannel> CreateShellChannelAsync(DeviceInfo deviceInfo)
         {
-            var list = GetShellChannelQueue(deviceInfo);
+            var queue = GetShellChannelQueue(deviceInfo);
 
             IAdbChannel channel;
-            if (!list.TryDequeue(out channel))
+            if (!queue.TryDequeue(out channel))
             {
                 channel = await CreateNewShellChannel(deviceInfo);
 
@@ -113,36 +112,34 @@ namespace AdbByClr.Communication
 
         public void ReleaseShellChannel(DeviceInfo deviceInfo, IAdbChannel channel)
         {
-            var list = GetShellChannelQueue(deviceInfo);
-            list.Enqueue(channel);
-            return;
+            var queue = GetShellChannelQueue(deviceInfo);
+            queue.Enqueue(channel);
         }
 
         private ConcurrentQueue<IAdbChannel> GetShellChannelQueue(DeviceInfo deviceInfo)
         {
-            ConcurrentQueue<IAdbChannel> list;
-            if (!this._shellChannelsDictionary.TryGetValue(deviceInfo, out list))
+            ConcurrentQueue<IAdbChannel> queue;
+            if (!this._shellChannelsDictionary.TryGetValue(deviceInfo, out queue))
             {
-                list = new ConcurrentQueue<IAdbChannel>();
-                if (!this._shellChannelsDictionary.TryAdd(deviceInfo, list))
+                queue = new ConcurrentQueue<IAdbChannel>();
+                if (!this._shellChannelsDictionary.TryAdd(deviceInfo, queue))
                 {
-                    list = this._shellChannelsDictionary[deviceInfo];
+                    queue = this._shellChannelsDictionary[deviceInfo];
                 }
             }
 
-            return list;
+            return queue;
         }
 
         private async Task<IAdbChannel> CreateNewShellChannel(DeviceInfo deviceInfo)
         {
-            IAdbChannel channel = null;
-            channel = await this.CreateChannelAsync();
+            IAdbChannel channel = await this.CreateChannelAsync();
 
-            var sr = await channel.SetDeviceAsync(deviceInfo);
-            if (!sr.IOSuccess || !sr.Okay)
+            var setDeviceReply = await channel.SetDeviceAsync(deviceInfo);
+            if (!setDeviceReply.IOSuccess || !setDeviceReply.Okay)
             {
                 CloseChannel(channel);
-                throw new AdbException(string.Format(AndroidBridge.SetDeviceFailed + ". {0}", sr.Message));
+                throw new AdbException(string.Format(AndroidBridge.SetDeviceFailed + ". {0}", setDeviceReply.Message));
             }
 
             var interactiveReceiver = new InteractiveShellBytesReceiver();

@@ -21,7 +21,7 @@ namespace AdbByClr.Communication {
             int lastIndex = offset + length - 1;
             if (data.Length >= 2) {
                 if (IsPrompt(data[lastIndex - 1], data[lastIndex])) {
-                    ((Task)CompleteAdding()).Wait();
+                    CompleteAdding().Wait();
                 }
             }
         }

@@ -107,15 +107,15 @@ namespace AdbByClr.Device
         /// <summary>
         /// The get device info async.
         /// </summary>
-        /// <param name="deviceInfo">
+        /// <param name="deviceLine">
         /// The device info string.
         /// </param>
         /// <returns>
         /// The <see cref="Task"/>.
         /// </returns>
-        private async Task<DeviceInfo> GetDeviceInfoAsync(string deviceInfo)
+        private async Task<DeviceInfo> GetDeviceInfoAsync(string deviceLine)
         {
-            Match match = DeviceServiceConstants.DeviceListInfoRegEx.Match(deviceInfo);
+            Match match = DeviceServiceConstants.DeviceListInfoRegEx.Match(deviceLine);
             if (match.Success)
             {
                 DeviceInfo info = new DeviceInfo(match.Groups[1].Value, match.Groups[2].Value);
@@ -130,8 +130,8 @@ namespace AdbByClr.Device
                     }
 
                     await this.RestartAsRootAsync(info);
-                    DeviceIdReply deviceId = await this.GetDeviceIdAsync(info);
-                    info.DeviceId = deviceId.DeviceId ?? info.DeviceId;
+                    DeviceIdReply deviceIdReply = await this.GetDeviceIdAsync(info);
+                    info.DeviceId = deviceIdReply.DeviceId ?? info.DeviceId;
                 }
 
                 return info;
@@ -512,10 +512,9 @@ namespace AdbByClr.Device
             {
                 var installReceiver = new InstallReceiver();
                 InteractiveShellBytesReceiver bytesReceiver = new InteractiveShellBytesReceiver(installReceiver);
-                string installCommand = DeviceServiceConstants.InstallInteractiveCommand;
                 string reinstallFlag = options != null && options.Reinstall ? "-r" : string.Empty;
                 string onSdCardFlag = options != null && options.InstallOnSdcard ? "-s" : string.Empty;
-                string interactiveCommand = string.Format(installCommand, reinstallFlag, onSdCardFlag, remotePath);
+                string interactiveCommand = string.Format(DeviceServiceConstants.InstallInteractiveCommand, reinstallFlag, onSdCardFlag, remotePath);
 
                 OperationResult result =
                 await shellChannel.ExecuteInteractiveShellCommandGetRawBytesAsync(
@@ -575,21 +574,21 @@ namespace AdbByClr.Device
         /// <param name="deviceInfo">
         /// The device info.
         /// </param>
-        /// <param name="remotePath">
-        /// The remote path.
+        /// <param name="packageName">
+        /// The package name.
         /// </param>
         /// <returns>
         /// The <see cref="Task"/>.
         /// </returns>
         public async Task<OperationReply> UninstallApplicationAsync(
-            DeviceInfo deviceInfo, string remotePath)
+            DeviceInfo deviceInfo, string packageName)
         {
             IAdbChannel shellChannel = await this.communicationService.CreateShellChannelAsync(deviceInfo);
             try
             {
                 SucceedReceiver receiver = new SucceedReceiver();
                 InteractiveShellBytesReceiver bytesReceiver = new InteractiveShellBytesReceiver(receiver);
-                string interactiveCommand = string.Format(DeviceServiceConstants.UninstallCommand, remotePath);
+                string interactiveCommand = string.Format(DeviceServiceConstants.UninstallCommand, packageName);
 
                 OperationResult result =
                 await shellChannel.ExecuteInteractiveShellCommandGetRawBytesAsync(
@@ -628,7 +627,7 @@ namespace AdbByClr.Device
                 var idLine = linesReceiver.Lines.FirstOrDefault(l => l.Contains(DeviceServiceConstants.DeviceIdObtainingCommand));
                 if (idLine != null)
                 {
-                    reply.DeviceId = idLine.Remove(0, idLine.IndexOf(DeviceServiceConstants.DeviceIdObtainingCommand) + 12);
+                    reply.DeviceId = idLine.Remove(0, idLine.IndexOf(DeviceServiceConstants.DeviceIdObtainingCommand) + DeviceServiceConstants.DeviceIdObtainingCommand.Length);
 
                     if (!string.IsNullOrEmpty(reply.DeviceId))
                     {

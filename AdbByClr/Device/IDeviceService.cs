@@ -52,7 +52,7 @@ namespace AdbByClr.Device
         /// </summary>
         Task<IEnumerable<ApplicationEntry>> GetInstalledApplicationsAsync(DeviceInfo deviceInfo);
 
-        Task<OperationReply> UninstallApplicationAsync(DeviceInfo deviceInfo, string remotePath);
+        Task<OperationReply> UninstallApplicationAsync(DeviceInfo deviceInfo, string packageName);
 
         /// <summary>
         /// Returns the device id, value used to identify the device from the host computer

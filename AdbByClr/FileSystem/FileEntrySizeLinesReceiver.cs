@@ -15,9 +15,9 @@ namespace AdbByClr.FileSystem
 
         public uint FileEntrySize { get { return entrySize; } }
 
-        void SetFileEntrySize( uint x)
+        void SetFileEntrySize( uint size)
         {
-            entrySize = x;
+            entrySize = size;
         }
 
         public override void AddLine(string line)
@@ -47,8 +47,8 @@ namespace AdbByClr.FileSystem
             }
         }
 
-        bool ContainsEntryPath( string x){
-            return x.IndexOf( this.entryPath, System.StringComparison.OrdinalIgnoreCase) != -1;
+        bool ContainsEntryPath( string line){
+            return line.IndexOf( this.entryPath, System.StringComparison.OrdinalIgnoreCase) != -1;
         }
     }
 }

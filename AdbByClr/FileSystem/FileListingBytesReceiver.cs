@@ -30,7 +30,7 @@ namespace AdbByClr.FileSystem
                 buffer.Append(line);
                 var lines = buffer.ToString(0, idx);
                 buffer.Remove(0, idx);
-                var outLines = lines.Split(new string[1] { System.Environment.NewLine }, System.StringSplitOptions.RemoveEmptyEntries);
+                var outLines = lines.Split(new[] { System.Environment.NewLine }, System.StringSplitOptions.RemoveEmptyEntries);
                 
                 if (outLines.Length > 0)
                     linesReceiver.AddLines(outLines);

@@ -144,7 +144,7 @@ namespace AdbByClr.FileSystem
             {
                 try
                 {
-                    return await this.Exists2(deviceInfo, path);
+                    return await this.ExistsViaStatAsync(deviceInfo, path);
                 }
                 catch (TimeoutException)
                 {
@@ -159,7 +159,7 @@ namespace AdbByClr.FileSystem
             while (true);
         }
 
-        private async Task<OperationReply> Exists2(DeviceInfo deviceInfo, string path)
+        private async Task<OperationReply> ExistsViaStatAsync(DeviceInfo deviceInfo, string path)
         {
             IAdbChannel channel = await this.communicationService.CreateChannelAsync();
             try

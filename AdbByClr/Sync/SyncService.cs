@@ -76,8 +76,7 @@ namespace AdbByClr.Sync
                             do
                             {
                                 //1. read data from local file to local buffer 
-                                int bytesReadFromLocalFile = await fileStream.ReadAsync(buffer, dataSectionLenght, buffer.Length - dataSectionLenght);
-                                syncBytesRead = bytesReadFromLocalFile;
+                                syncBytesRead = await fileStream.ReadAsync(buffer, dataSectionLenght, buffer.Length - dataSectionLenght);
                                 if (syncBytesRead <= 0)
                                 {
                                     break;
@@ -140,8 +139,7 @@ namespace AdbByClr.Sync
                 #region QUIT ---------------------------
                 {
                     // write QUIT command
-                    uint arg = 0;
-                    var requestBytesQuit = SyncService.CreateCommand(SyncServiceConstants.QuitCommandBytes, arg);
+                    var requestBytesQuit = SyncService.CreateCommand(SyncServiceConstants.QuitCommandBytes, 0);
                     await adbChannel.WriteAsync(requestBytesQuit);
                 }
                 #endregion QUIT ---------------------------
@@ -252,14 +250,14 @@ namespace AdbByClr.Sync
         /// <summary>
         /// Creates the send file command.
         /// </summary>
-        /// <param name="value">The value.</param>
+        /// <param name="remotePath">The remote path.</param>
         /// <param name="mode">The mode.</param>
         /// <returns></returns>
-        private static byte[] CreateSendFileCommand(string value, uint mode)
+        private static byte[] CreateSendFileCommand(string remotePath, uint mode)
         {
             string modeStr = string.Format(",{0}", mode);
             
-            int remotePathBytesLenght = Constants.DefaultAdbEncoding.GetByteCount(value);
+            int remotePathBytesLenght = Constants.DefaultAdbEncoding.GetByteCount(remotePath);
             int fileMetadataBytesLenght = Constants.DefaultAdbEncoding.GetByteCount(modeStr);
 
             int bytesToSendLength = SyncServiceConstants.SendFileCommandBytes.Length + sizeof(int) + remotePathBytesLenght + fileMetadataBytesLenght;
@@ -273,7 +271,7 @@ namespace AdbByClr.Sync
             ArrayHelper.Swap32bitsToArray(remotePathBytesLenght + fileMetadataBytesLenght, bytesToSend, offset);
             offset += sizeof(int);
 
-            offset += value.GetBytesTo(bytesToSend, offset);
+            offset += remotePath.GetBytesTo(bytesToSend, offset);
 
             modeStr.GetBytesTo(bytesToSend, offset);
 
@@ -348,7 +346,7 @@ namespace AdbByClr.Sync
                                 await fs.WriteAsync(buffer, 0, blockSize);
 
                                 // Callback
-                                progress.Report((int)blockSize);
+                                progress.Report(blockSize);
 
                                 // Update size
                                 size -= blockSize;
@@ -382,18 +380,18 @@ namespace AdbByClr.Sync
         /// <summary>
         /// Creates the receive file command bytes.
         /// </summary>
-        /// <param name="value">The value.</param>
+        /// <param name="remotePath">The remote path.</param>
         /// <returns></returns>
-        private static byte[] CreateReceiveFileCommand(string value)
+        private static byte[] CreateReceiveFileCommand(string remotePath)
         {
             byte[] receiveFileCommandBytes = SyncServiceConstants.ReceiveFileCommandBytes;
-            int bytesLength = Constants.DefaultAdbEncoding.GetByteCount(value);
+            int bytesLength = Constants.DefaultAdbEncoding.GetByteCount(remotePath);
 
             byte[] fileNameCommand = new byte[SyncServiceConstants.ReceiveFileCommand.Length + sizeof(int) + bytesLength];
 
             receiveFileCommandBytes.CopyTo(fileNameCommand, 0);
             ArrayHelper.Swap32bitsToArray(bytesLength, fileNameCommand, SyncServiceConstants.SendFileCommandBytes.Length);
-            value.GetBytesTo(fileNameCommand, SyncServiceConstants.SendFileCommandBytes.Length + sizeof(int));
+            remotePath.GetBytesTo(fileNameCommand, SyncServiceConstants.SendFileCommandBytes.Length + sizeof(int));
 
             return fileNameCommand;
         }
