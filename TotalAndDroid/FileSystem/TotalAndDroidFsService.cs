@@ -433,20 +433,20 @@ namespace TotalAndDroid.FileSystem
             {
                 // Everything under data has size 0, while the directory overview does not have sizes.
                 // So we take our previously fetched data and extend it.
-                var d = Interlocked.Exchange(ref this.directorySizes, null);
-                if (d != null)
+                var computedSizes = Interlocked.Exchange(ref this.directorySizes, null);
+                if (computedSizes != null)
                 {
-                    if (d.RootPath.TrimEnd('/').Equals(devicePath, StringComparison.OrdinalIgnoreCase))
+                    if (computedSizes.RootPath.TrimEnd('/').Equals(devicePath, StringComparison.OrdinalIgnoreCase))
                     {
                         var fileSystemInfos = netSystemInfos.ToList();
 
                         // Enrich all directory entries with the earlier fetched sizes.
-                        foreach (NetDirectoryInfo d2 in fileSystemInfos.OfType<NetDirectoryInfo>())
+                        foreach (NetDirectoryInfo directory in fileSystemInfos.OfType<NetDirectoryInfo>())
                         {
                             long size;
-                            if (d.Sizes.TryGetValue(d2.Name, out size))
+                            if (computedSizes.Sizes.TryGetValue(directory.Name, out size))
                             {
-                                d2.Length = size;
+                                directory.Length = size;
                             }
                         }
 
@@ -495,14 +495,14 @@ namespace TotalAndDroid.FileSystem
                     return false;
                 }
 
-                var r = this.FileSystemService.MakeDirectory(device, devicePath).Result;
-                if (r.IsSuccess || r.Is(OperationResult.Exists))
+                var reply = this.FileSystemService.MakeDirectory(device, devicePath).Result;
+                if (reply.IsSuccess || reply.Is(OperationResult.Exists))
                 {
                     return true;
                 }
                 else
                 {
-                    this.logMessageCallback(LogMessageType.ImportantError, string.Format("Unable to create directory '{0}'. Reason: {1}.", path, r.Message));
+                    this.logMessageCallback(LogMessageType.ImportantError, string.Format("Unable to create directory '{0}'. Reason: {1}.", path, reply.Message));
                 }
             }
 
@@ -526,16 +526,16 @@ namespace TotalAndDroid.FileSystem
                     return false;
                 }
 
-                var r = this.FileSystemService.RemoveDirectory(device, devicePath).Result;
-                if (r.IsSuccess)
+                var reply = this.FileSystemService.RemoveDirectory(device, devicePath).Result;
+                if (reply.IsSuccess)
                 {
                     return true;
                 }
                 else
                 {
-                    if (r.Is(OperationResult.Failed))
+                    if (reply.Is(OperationResult.Failed))
                     {
-                        this.logMessageCallback(LogMessageType.ImportantError, string.Format("Unable to remove directory '{0}'. Reason: {1}.", path.Replace('\'', '\''), r.Message));
+                        this.logMessageCallback(LogMessageType.ImportantError, string.Format("Unable to remove directory '{0}'. Reason: {1}.", path, reply.Message));
                     }
                 }
             }
@@ -560,16 +560,16 @@ namespace TotalAndDroid.FileSystem
                     return false;
                 }
 
-                var r = this.FileSystemService.RemoveFile(device, devicePath).Result;
-                if (r.IsSuccess)
+                var reply = this.FileSystemService.RemoveFile(device, devicePath).Result;
+                if (reply.IsSuccess)
                 {
                     return true;
                 }
                 else
                 {
-                    if (r.Is(OperationResult.Failed))
+                    if (reply.Is(OperationResult.Failed))
                     {
-                        this.logMessageCallback(LogMessageType.ImportantError, string.Format("Unable to remove file '{0}'. Reason: {1}.", path.Replace('\'', '\''), r.Message));
+                        this.logMessageCallback(LogMessageType.ImportantError, string.Format("Unable to remove file '{0}'. Reason: {1}.", path, reply.Message));
                     }
                 }
             }
@@ -594,8 +594,7 @@ namespace TotalAndDroid.FileSystem
                     return FileExistence.Exists;
                 }
 
-                var r = this.FileSystemService.Exists(device, devicePath);
-                var reply = r.Result;
+                var reply = this.FileSystemService.Exists(device, devicePath).Result;
 
                 if (reply.Is(OperationResult.Exists))
                 {
@@ -675,34 +674,34 @@ namespace TotalAndDroid.FileSystem
                 {
                     var result = this.DeviceService.GetLogcatAsync(device, LogcatPriority.Verbose);
                     result.Wait(30000);
-                    IEnumerable<string> ls;
+                    IEnumerable<string> lines;
                     if (result.IsCompleted)
                     {
-                        ls = result.Result;
+                        lines = result.Result;
                     }
                     else
                     {
-                        ls = new string[] { "n/a" };
+                        lines = new string[] { "n/a" };
                     }
 
-                    File.WriteAllLines(localPath, ls);
+                    File.WriteAllLines(localPath, lines);
                     return FileOperationResult.Ok;
                 }
                 else if (devicePath.StartsWith(KernelLogPath, StringComparison.OrdinalIgnoreCase))
                 {
                     var result = this.DeviceService.GetKernelLogAsync(device);
                     result.Wait(30000);
-                    IEnumerable<string> ls;
+                    IEnumerable<string> lines;
                     if (result.IsCompleted)
                     {
-                        ls = result.Result;
+                        lines = result.Result;
                     }
                     else
                     {
-                        ls = new string[] { "n/a" };
+                        lines = new string[] { "n/a" };
                     }
 
-                    File.WriteAllLines(localPath, ls);
+                    File.WriteAllLines(localPath, lines);
                     return FileOperationResult.Ok;
                 }
                 else if (devicePath.StartsWith(ScreenShotPath, StringComparison.OrdinalIgnoreCase))
@@ -718,8 +717,8 @@ namespace TotalAndDroid.FileSystem
                     }
                     else
                     {
-                        var data = string.Empty;
-                        this.requestCallback(RequestType.MessageOk, "TotalAndDroid", "Failed to get image form device. Please retry.", ref data, 10);
+                        var response = string.Empty;
+                        this.requestCallback(RequestType.MessageOk, "TotalAndDroid", "Failed to get image form device. Please retry.", ref response, 10);
                         return FileOperationResult.ReadError;
                     }
                 }
@@ -727,17 +726,17 @@ namespace TotalAndDroid.FileSystem
                 {
                     var result = this.DeviceService.GetBugreportAsync(device);
                     result.Wait(60000);
-                    IEnumerable<string> ls;
+                    IEnumerable<string> lines;
                     if (result.IsCompleted)
                     {
-                        ls = result.Result;
+                        lines = result.Result;
                     }
                     else
                     {
-                        ls = new string[] { "Operation not available." };
+                        lines = new string[] { "Operation not available." };
                     }
 
-                    File.WriteAllLines(localPath, ls);
+                    File.WriteAllLines(localPath, lines);
                     return FileOperationResult.Ok;
                 }
                 else if (remotePath.StartsWith(@"\" + this.UpgradeItem, StringComparison.OrdinalIgnoreCase))
@@ -926,10 +925,10 @@ namespace TotalAndDroid.FileSystem
                     return FileOperationResult.WriteError;
                 }
 
-                var r = this.FileSystemService.Move(sourceDevice, sourceDevicePath, targetDevicePath).Result;
-                if (!r.Is(OperationResult.Success))
+                var reply = this.FileSystemService.Move(sourceDevice, sourceDevicePath, targetDevicePath).Result;
+                if (!reply.Is(OperationResult.Success))
                 {
-                    this.logMessageCallback(LogMessageType.ImportantError, string.Format("Unable to move '{0}' to '{1}'. Reason: {2}.", sourceDevicePath, targetDevicePath, r.Message));
+                    this.logMessageCallback(LogMessageType.ImportantError, string.Format("Unable to move '{0}' to '{1}'. Reason: {2}.", sourceDevicePath, targetDevicePath, reply.Message));
                     return FileOperationResult.NotSupported;
                 }
 
@@ -962,10 +961,10 @@ namespace TotalAndDroid.FileSystem
         /// <returns>True, if the device shall be renamed.</returns>
         private bool IsRenameDevice(string sourcePath, string targetPath)
         {
-            var sourceServiceName = this.GetDevicePath(sourcePath);
-            var targetServiceName = this.GetDevicePath(targetPath);
+            var sourceDevicePath = this.GetDevicePath(sourcePath);
+            var targetDevicePath = this.GetDevicePath(targetPath);
 
-            return this.IsNameRootPath(sourceServiceName) && this.IsNameRootPath(targetServiceName);
+            return this.IsNameRootPath(sourceDevicePath) && this.IsNameRootPath(targetDevicePath);
         }
 
         /// <summary>
@@ -994,8 +993,7 @@ namespace TotalAndDroid.FileSystem
                     {
                         if (result == FileOperationResult.Ok)
                         {
-                            result = this.PutFile(tempFile, targetPath, fileMode, FileExistenceHint.None);
-                            return result;
+                            return this.PutFile(tempFile, targetPath, fileMode, FileExistenceHint.None);
                         }
                     }
                     finally
@@ -1024,10 +1022,10 @@ namespace TotalAndDroid.FileSystem
                     return FileOperationResult.WriteError;
                 }
 
-                var r = this.FileSystemService.Copy(sourceDevice, sourceDevicePath, targetDevicePath).Result;
-                if (!r.Is(OperationResult.Success))
+                var reply = this.FileSystemService.Copy(sourceDevice, sourceDevicePath, targetDevicePath).Result;
+                if (!reply.Is(OperationResult.Success))
                 {
-                    this.logMessageCallback(LogMessageType.ImportantError, string.Format("Unable to copy '{0}' to '{1}'. Reason: {2}.", sourceDevicePath, targetDevicePath, r.Message));
+                    this.logMessageCallback(LogMessageType.ImportantError, string.Format("Unable to copy '{0}' to '{1}'. Reason: {2}.", sourceDevicePath, targetDevicePath, reply.Message));
                     return FileOperationResult.NotSupported;
                 }
 
@@ -1059,8 +1057,7 @@ namespace TotalAndDroid.FileSystem
             if (executionVerb == ExecutionVerbs.Open && this.IsPCRootPath(path))
             {
                 var lastIPPort = Properties.Settings.Default.LastUsedIPPort;
-                var result = this.requestCallback(RequestType.Other, "TotalAndDroid", "IP:Port to TCP/IP device:", ref lastIPPort, 48);
-                if (result)
+                if (this.requestCallback(RequestType.Other, "TotalAndDroid", "IP:Port to TCP/IP device:", ref lastIPPort, 48))
                 {
                     this.ConnectDeviceTCPIP(lastIPPort);
                 }
@@ -1137,8 +1134,8 @@ namespace TotalAndDroid.FileSystem
             if (executionVerb == ExecutionVerbs.Open && this.IsRebootSafeModePath(devicePath))
             {
                 var serialNumber = this.GetSerialNumber(path);
-                var imageName = string.Empty;
-                var confirmed = this.requestCallback(RequestType.MessageYesNo, "TotalAndDroid", string.Format("Reboot safe mode '{0}'?", serialNumber), ref imageName, 400);
+                var response = string.Empty;
+                var confirmed = this.requestCallback(RequestType.MessageYesNo, "TotalAndDroid", string.Format("Reboot safe mode '{0}'?", serialNumber), ref response, 400);
                 if (confirmed)
                 {
                     DeviceInfo device;
@@ -1157,8 +1154,8 @@ namespace TotalAndDroid.FileSystem
             if (executionVerb == ExecutionVerbs.Open && this.IsRebootRecoveryPath(devicePath))
             {
                 var serialNumber = this.GetSerialNumber(path);
-                var imageName = string.Empty;
-                var confirmed = this.requestCallback(RequestType.MessageYesNo, "TotalAndDroid", string.Format("Reboot into recovery '{0}'?", serialNumber), ref imageName, 400);
+                var response = string.Empty;
+                var confirmed = this.requestCallback(RequestType.MessageYesNo, "TotalAndDroid", string.Format("Reboot into recovery '{0}'?", serialNumber), ref response, 400);
                 if (confirmed)
                 {
                     DeviceInfo device;
@@ -1177,8 +1174,8 @@ namespace TotalAndDroid.FileSystem
             if (executionVerb == ExecutionVerbs.Open && this.IsRebootSideloadPath(devicePath))
             {
                 var serialNumber = this.GetSerialNumber(path);
-                var imageName = string.Empty;
-                var confirmed = this.requestCallback(RequestType.MessageYesNo, "TotalAndDroid", string.Format("Reboot sideload '{0}'?", serialNumber), ref imageName, 400);
+                var response = string.Empty;
+                var confirmed = this.requestCallback(RequestType.MessageYesNo, "TotalAndDroid", string.Format("Reboot sideload '{0}'?", serialNumber), ref response, 400);
                 if (confirmed)
                 {
                     DeviceInfo device;
@@ -1197,8 +1194,8 @@ namespace TotalAndDroid.FileSystem
             if (executionVerb == ExecutionVerbs.Open && this.IsRebootSideloadAutoRebootPath(devicePath))
             {
                 var serialNumber = this.GetSerialNumber(path);
-                var imageName = string.Empty;
-                var confirmed = this.requestCallback(RequestType.MessageYesNo, "TotalAndDroid", string.Format("Reboot sideload auto reboot '{0}'?", serialNumber), ref imageName, 400);
+                var response = string.Empty;
+                var confirmed = this.requestCallback(RequestType.MessageYesNo, "TotalAndDroid", string.Format("Reboot sideload auto reboot '{0}'?", serialNumber), ref response, 400);
                 if (confirmed)
                 {
                     DeviceInfo device;
@@ -1217,8 +1214,8 @@ namespace TotalAndDroid.FileSystem
             if (executionVerb == ExecutionVerbs.Open && this.IsRebootBootloaderPath(devicePath))
             {
                 var serialNumber = this.GetSerialNumber(path);
-                var imageName = string.Empty;
-                var confirmed = this.requestCallback(RequestType.MessageYesNo, "TotalAndDroid", string.Format("Reboot into bootloader '{0}'?", serialNumber), ref imageName, 400);
+                var response = string.Empty;
+                var confirmed = this.requestCallback(RequestType.MessageYesNo, "TotalAndDroid", string.Format("Reboot into bootloader '{0}'?", serialNumber), ref response, 400);
                 if (confirmed)
                 {
                     DeviceInfo device;
@@ -1341,7 +1338,6 @@ namespace TotalAndDroid.FileSystem
         /// <returns>The path to show afterwards.</returns>
         private string ShowQuerySelectItemDialog(IntPtr window, string path)
         {
-            var result = path;
             var stop = false;
             string response = null;
             var serialNumber = this.GetSerialNumber(path);
@@ -1354,7 +1350,7 @@ namespace TotalAndDroid.FileSystem
                     this.InteractionService.ShowMessage(window, "TotalAndDroid", "Cannot change the name of this device.", null);
                     stop = true;
                     this.InteractionService.ConfirmOperation(window, path, InteractiveOperation.None);
-                    return result;
+                    return path;
                 }
 
                 this.InteractionService.GetSelectedFiles(filesSelected =>
@@ -1498,18 +1494,18 @@ namespace TotalAndDroid.FileSystem
 
                 while (!stop)
                 {
-                    var response2 = string.Empty;
-                    this.requestCallback(RequestType.MessageOk, "TotalAndDroid", "Must change operation...", ref response2, 100);
+                    var returnedText = string.Empty;
+                    this.requestCallback(RequestType.MessageOk, "TotalAndDroid", "Must change operation...", ref returnedText, 100);
                 }
 
                 if (!string.IsNullOrEmpty(response))
                 {
-                    var response2 = string.Empty;
-                    this.requestCallback(RequestType.MessageOk, "TotalAndDroid", response, ref response2, 100);
+                    var returnedText = string.Empty;
+                    this.requestCallback(RequestType.MessageOk, "TotalAndDroid", response, ref returnedText, 100);
                 }
             }
 
-            return result;
+            return path;
         }
 
         /// <summary>
@@ -1517,46 +1513,46 @@ namespace TotalAndDroid.FileSystem
         /// </summary>
         /// <param name="serialNumber">The serial number of the device.</param>
         /// <param name="selectedFiles">The selected files.</param>
-        /// <param name="devicePath">The current directory path.</param>
+        /// <param name="directoryPath">The current directory path.</param>
         /// <returns>The files of the device only.</returns>
-        private IEnumerable<string> FilterFileSelection(string serialNumber, IEnumerable<string> selectedFiles, string devicePath)
+        private IEnumerable<string> FilterFileSelection(string serialNumber, IEnumerable<string> selectedFiles, string directoryPath)
         {
-            var selection = selectedFiles.Select(selection2 =>
+            var selection = selectedFiles.Select(selectedFile =>
             {
                 try
                 {
-                    if (selection2.IndexOf(serialNumber, StringComparison.OrdinalIgnoreCase) == -1)
+                    if (selectedFile.IndexOf(serialNumber, StringComparison.OrdinalIgnoreCase) == -1)
                     {
                         return null;
                     }
 
-                    return Path.GetFullPath(selection2);
+                    return Path.GetFullPath(selectedFile);
                 }
                 catch (Exception)
                 {
                 }
 
                 return null;
-            }).Where(selection2 =>
+            }).Where(selectedFile =>
             {
-                if (string.IsNullOrEmpty(selection2))
+                if (string.IsNullOrEmpty(selectedFile))
                 {
                     return false;
                 }
 
-                var file = selection2.Trim('"').Trim('\\');
-                if (string.IsNullOrEmpty(selection2))
+                var file = selectedFile.Trim('"').Trim('\\');
+                if (string.IsNullOrEmpty(selectedFile))
                 {
                     return false;
                 }
 
-                var index = file.IndexOf(devicePath);
+                var index = file.IndexOf(directoryPath);
                 if (index == -1)
                 {
                     return false;
                 }
 
-                file = file.Remove(0, index + devicePath.Length);
+                file = file.Remove(0, index + directoryPath.Length);
 
                 return !file.Contains(@"\");
             });
@@ -1576,7 +1572,7 @@ namespace TotalAndDroid.FileSystem
             {
                 var devicePath = this.GetDevicePath(path);
                 var cancellationTokenSource = new CancellationTokenSource();
-                var processOption = new ProgressOptions
+                var progressOptions = new ProgressOptions
                 {
                     Message = "Capturing the current size...",
                     SubMessage = string.Format("Processing '{0}'", devicePath),
@@ -1584,43 +1580,43 @@ namespace TotalAndDroid.FileSystem
                     CancelToken = cancellationTokenSource
                 };
 
-                this.InteractionService.ShowProgress(window, processOption, true);
+                this.InteractionService.ShowProgress(window, progressOptions, true);
 
-                DirectorySizes directorySizes2 = new DirectorySizes(devicePath);
+                DirectorySizes computedSizes = new DirectorySizes(devicePath);
                 try
                 {
                     // This seems faster than obtaining size reply.
                     var entryList = this.FileSystemService.GetFileEntriesStatInternal(device, devicePath, cancellationTokenSource.Token).Result.ToList();
                     foreach (var fileEntry in entryList.Where(IsDirectory))
                     {
-                        var path2 = AdbByClr.FileSystem.LinuxPath.Combine(devicePath, fileEntry.Name + "/");
-                        processOption.SubMessage = string.Format("Processing '{0}'", path2);
-                        processOption.Id++;
-                        var statTask = this.FileSystemService.GetFileEntrySizeAsync(device, path2, cancellationTokenSource.Token);
+                        var directoryPath = AdbByClr.FileSystem.LinuxPath.Combine(devicePath, fileEntry.Name + "/");
+                        progressOptions.SubMessage = string.Format("Processing '{0}'", directoryPath);
+                        progressOptions.Id++;
+                        var statTask = this.FileSystemService.GetFileEntrySizeAsync(device, directoryPath, cancellationTokenSource.Token);
                         statTask.Wait(cancellationTokenSource.Token);
                         if (!cancellationTokenSource.Token.IsCancellationRequested)
                         {
                             if (statTask.Result.IsSuccess)
                             {
-                                directorySizes2.Add(fileEntry.Name, statTask.Result.Size);
+                                computedSizes.Add(fileEntry.Name, statTask.Result.Size);
                             }
                             else
                             {
-                                directorySizes2.Add(fileEntry.Name, 0L);
+                                computedSizes.Add(fileEntry.Name, 0L);
                             }
                         }
 
                         cancellationTokenSource.Token.ThrowIfCancellationRequested();
                     }
 
-                    this.directorySizes = directorySizes2;
+                    this.directorySizes = computedSizes;
                 }
                 catch (OperationCanceledException)
                 {
                 }
                 finally
                 {
-                    processOption.CancelToken.Cancel();
+                    progressOptions.CancelToken.Cancel();
                 }
             }
         }
@@ -1653,7 +1649,7 @@ namespace TotalAndDroid.FileSystem
 
                 if (succeedAll)
                 {
-                    return (OperationReply)OperationResult.Success;
+                    return OperationResult.Success;
                 }
                 else
                 {
@@ -2073,8 +2069,7 @@ namespace TotalAndDroid.FileSystem
                     var result = path.Substring(serialNumberLength);
                     if (!string.IsNullOrEmpty(result))
                     {
-                        var path2 = result.Replace('\\', AdbByClr.FileSystem.LinuxPath.DirectorySeparatorChar);
-                        return path2;
+                        return result.Replace('\\', AdbByClr.FileSystem.LinuxPath.DirectorySeparatorChar);
                     }
                 }
             }
@@ -2118,15 +2113,14 @@ namespace TotalAndDroid.FileSystem
         /// <returns>The list as result of the read task.</returns>
         private IEnumerable<FileEntry> ReadFileEntriesInternal(Task<IEnumerable<FileEntry>> task, DeviceInfo device, string devicePath)
         {
-            var list = task;
-            if (list.Status == TaskStatus.RanToCompletion)
+            if (task.Status == TaskStatus.RanToCompletion)
             {
-                return list.Result;
+                return task.Result;
             }
-            else if (list.Status == TaskStatus.Faulted)
+            else if (task.Status == TaskStatus.Faulted)
             {
                 // Treats errors gracefully.
-                this.Logger.LogException(LogLevel.Error, list.Exception);
+                this.Logger.LogException(LogLevel.Error, task.Exception);
                 return new FileEntry[]
                 {
                     new FileEntry(device, devicePath, "-n/a-", FileType.File, false) { Permissions = new FilePermissions(FilePermissionsMode.None) },
@@ -2342,43 +2336,43 @@ namespace TotalAndDroid.FileSystem
         /// <summary>
         /// Converts the application entry into a net file info.
         /// </summary>
-        /// <param name="n">The application entry.</param>
+        /// <param name="entry">The application entry.</param>
         /// <returns>The file info.</returns>
-        private static NetFileInfo ApplicationEntryToNetSystemInfo(ApplicationEntry n)
+        private static NetFileInfo ApplicationEntryToNetSystemInfo(ApplicationEntry entry)
         {
-            return new NetFileInfo(n.Name);
+            return new NetFileInfo(entry.Name);
         }
 
         /// <summary>
         /// Converts the file entry to a file system information.
         /// </summary>
-        /// <param name="p">The file entry.</param>
+        /// <param name="entry">The file entry.</param>
         /// <returns>The converted file system information.</returns>
-        private static NetFileSystemInfo EntryToNetSystemInfo(FileEntry p)
+        private static NetFileSystemInfo EntryToNetSystemInfo(FileEntry entry)
         {
-            if (p.FileType == FileType.Directory)
+            if (entry.FileType == FileType.Directory)
             {
-                var d = new NetDirectoryInfo(p.Name);
-                d.LastWriteTime = p.Date;
-                d.UnixPermissions = new UnixFilePermissions((UnixFilePermissionsMode)p.Permissions.ToUInt());
-                return d;
+                var directoryInfo = new NetDirectoryInfo(entry.Name);
+                directoryInfo.LastWriteTime = entry.Date;
+                directoryInfo.UnixPermissions = new UnixFilePermissions((UnixFilePermissionsMode)entry.Permissions.ToUInt());
+                return directoryInfo;
             }
 
-            var i = new NetFileInfo(p.Name);
-            i.Length = p.Size;
-            i.LastWriteTime = p.Date;
-            i.UnixPermissions = new UnixFilePermissions((UnixFilePermissionsMode)p.Permissions.ToUInt());
-            return i;
+            var fileInfo = new NetFileInfo(entry.Name);
+            fileInfo.Length = entry.Size;
+            fileInfo.LastWriteTime = entry.Date;
+            fileInfo.UnixPermissions = new UnixFilePermissions((UnixFilePermissionsMode)entry.Permissions.ToUInt());
+            return fileInfo;
         }
 
         /// <summary>
         /// Determines whether the specified entry is a directory.
         /// </summary>
-        /// <param name="g">The file entry.</param>
+        /// <param name="entry">The file entry.</param>
         /// <returns>True, if the file entry is a directory.</returns>
-        private static bool IsDirectory(FileEntry g)
+        private static bool IsDirectory(FileEntry entry)
         {
-            return g.FileType == FileType.Directory;
+            return entry.FileType == FileType.Directory;
         }
 
         /// <summary>

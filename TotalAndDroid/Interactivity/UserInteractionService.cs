@@ -33,8 +33,7 @@ namespace TotalAndDroid.Interactivity
         {
             if (Thread.CurrentThread.Name != "Dialog")
             {
-                Action call = action;
-                RunAsDialogThread(() => call());
+                RunAsDialogThread(() => action());
                 return true;
             }
             else
@@ -186,8 +185,7 @@ namespace TotalAndDroid.Interactivity
         {
             if (modal)
             {
-                Action cont = () => ShowProgress(owner, progressOptions, false);
-                RunAsDialogThread(() => cont());
+                RunAsDialogThread(() => ShowProgress(owner, progressOptions, false));
                 return;
             }
 
