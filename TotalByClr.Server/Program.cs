@@ -148,8 +148,7 @@ namespace TotalByClr.Server
 
                 Process process = Process.Start(proc);
                 TimeSpan waitTimeSpan = TimeSpan.FromMinutes(10);
-                var excitedOk = process.WaitForExit((int)waitTimeSpan.TotalMilliseconds);
-                if (!excitedOk)
+                if (!process.WaitForExit((int)waitTimeSpan.TotalMilliseconds))
                 {
                     throw new InvalidOperationException(StringTable.GetString(557331851));
                 }
@@ -191,8 +190,7 @@ namespace TotalByClr.Server
             {
                 try
                 {
-                    Process process = Process.GetProcessById(processId);
-                    parentProcess = process;
+                    parentProcess = Process.GetProcessById(processId);
                     parentProcess.EnableRaisingEvents = true;
                     parentProcess.Exited += Process_Exited;
                 }
@@ -210,8 +208,6 @@ namespace TotalByClr.Server
 
         static int RegisterTypesAndInterfaces(RegistrationServices regServices)
         {
-            Exception unhandedException;
-            int returnValue;
             try
             {
                 Console.WriteLine(StringTable.GetString(557332315));
@@ -239,8 +235,7 @@ namespace TotalByClr.Server
                 }
                 catch (Exception ex) // Another weird exception occured!
                 {
-                    unhandedException = ex;
-                    Console.WriteLine(StringTable.GetString(557332463), unhandedException);
+                    Console.WriteLine(StringTable.GetString(557332463), ex);
                     return -2;
                 }
             }
@@ -275,18 +270,14 @@ namespace TotalByClr.Server
             }
             catch (Exception e)
             {
-                unhandedException = e;
-                Console.WriteLine(StringTable.GetString(557330811), unhandedException);
+                Console.WriteLine(StringTable.GetString(557330811), e);
                 return -6;
             }
-            returnValue = 0;
-            return returnValue;
+            return 0;
         }
 
         static int UnRegisterTypesAndInterfaces(RegistrationServices regServices)
         {
-            Exception unhandedException;
-            int returnValue;
             try
             {
                 Console.WriteLine(StringTable.GetString(557330713));
@@ -313,8 +304,7 @@ namespace TotalByClr.Server
                 }
                 catch (Exception ex) // Another weird exception occured!
                 {
-                    unhandedException = ex;
-                    Console.WriteLine(StringTable.GetString(557330825), unhandedException);
+                    Console.WriteLine(StringTable.GetString(557330825), ex);
                     return -12;
                 }
             }
@@ -337,9 +327,9 @@ namespace TotalByClr.Server
                 }
 
                 Console.WriteLine(StringTable.GetString(557331146));
-                IntPtr pt1;
-                typelib.GetLibAttr(out pt1);
-                System.Runtime.InteropServices.ComTypes.TYPELIBATTR tlibattr = (System.Runtime.InteropServices.ComTypes.TYPELIBATTR)Marshal.PtrToStructure(pt1, typeof(System.Runtime.InteropServices.ComTypes.TYPELIBATTR));
+                IntPtr libAttrPointer;
+                typelib.GetLibAttr(out libAttrPointer);
+                System.Runtime.InteropServices.ComTypes.TYPELIBATTR tlibattr = (System.Runtime.InteropServices.ComTypes.TYPELIBATTR)Marshal.PtrToStructure(libAttrPointer, typeof(System.Runtime.InteropServices.ComTypes.TYPELIBATTR));
                 try
                 {
                     result = TypeLibraryRegistrar.TryUnRegisterTypeLib(ref tlibattr.guid, tlibattr.wMajorVerNum, tlibattr.wMinorVerNum, tlibattr.lcid, tlibattr.syskind);
@@ -351,7 +341,7 @@ namespace TotalByClr.Server
                 }
                 finally
                 {
-                    typelib.ReleaseTLibAttr(pt1);
+                    typelib.ReleaseTLibAttr(libAttrPointer);
                 }
 
                 Console.WriteLine();
@@ -359,12 +349,10 @@ namespace TotalByClr.Server
             }
             catch (Exception e)
             {
-                unhandedException = e;
-                Console.WriteLine(StringTable.GetString(557331323), unhandedException);
+                Console.WriteLine(StringTable.GetString(557331323), e);
                 return -16;
             }
-            returnValue = 0;
-            return returnValue;
+            return 0;
         }
     }
 }

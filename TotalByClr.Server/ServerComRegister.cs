@@ -576,12 +576,12 @@ internal sealed class ComRegistrar
 	public static void Register(Type type)
 	{
 		EnsureType(type, StringTable.GetString(557331549));
-		using (RegistryKey registryKey = Registry.ClassesRoot.OpenSubKey(string.Format(StringTable.GetString(557331542), type.GUID.ToString(StringTable.GetString(557331526))), true))
+		using (RegistryKey classKey = Registry.ClassesRoot.OpenSubKey(string.Format(StringTable.GetString(557331542), type.GUID.ToString(StringTable.GetString(557331526))), true))
 		{
-			registryKey.DeleteSubKeyTree(StringTable.GetString(557331582), false);
-			using (RegistryKey registryKey2 = registryKey.CreateSubKey(StringTable.GetString(557331557)))
+			classKey.DeleteSubKeyTree(StringTable.GetString(557331582), false);
+			using (RegistryKey localServerKey = classKey.CreateSubKey(StringTable.GetString(557331557)))
 			{
-				registryKey2.SetValue(string.Empty, Assembly.GetExecutingAssembly().Location, RegistryValueKind.String);
+				localServerKey.SetValue(string.Empty, Assembly.GetExecutingAssembly().Location, RegistryValueKind.String);
 			}
 		}
 	}

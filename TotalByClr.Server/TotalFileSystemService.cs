@@ -11,10 +11,6 @@ using System.Text;
 using TotalByClr.Server.Interface;
 using TotalByClr.Server.Win32;
 using TotalAndDroid.FileSystem;
-using NetFsDefaultParamStruct = TotalByClr.Server.Win32.NetFsDefaultParamStruct;
-using NetRemoteInfoStruct = TotalByClr.Server.Win32.NetRemoteInfoStruct;
-using NET_FILETIME = TotalByClr.Server.Win32.NET_FILETIME;
-using NET_WIN32_FIND_DATAW = TotalByClr.Server.Win32.NET_WIN32_FIND_DATAW;
 
 namespace TotalByClr.Server
 {
@@ -239,19 +235,17 @@ namespace TotalByClr.Server
 
         public int NetFsRenMoveFile(string OldName, string NewName, bool Move, bool OverWrite, ref NetRemoteInfoStruct ri, uint operationId)
         {
-            int result;
             try
             {
                 OperationId = operationId;
                 if (OldName.Equals(NewName, StringComparison.Ordinal))
                 {
-                    result = 0;
+                    return 0;
                 }
                 else
                 {
                     return FileSystemService.NetFsRenMoveFile(OldName, NewName, Move, OverWrite, ref ri, operationId);
                 }
-                return result;
             }
             catch (Exception ex)
             {

@@ -33,7 +33,7 @@ public sealed class TotalFileSystemService2 : ITotalFileSystemService
     internal LogProcHandler LogTarget;
     internal ProgressProcHandler ProgressTarget;
     internal RequestProcHandler RequestTarget;
-    public void Initialize(int number, string first, string second, LogProcHandler logProc, ProgressProcHandler progressProc, RequestProcHandler requestProc, uint flags)
+    public void Initialize(int processId, string pluginFullPath, string exitMutexName, LogProcHandler logProc, ProgressProcHandler progressProc, RequestProcHandler requestProc, uint operationId)
     {
         LogTarget = logProc;
         ProgressTarget = progressProc;
@@ -88,25 +88,24 @@ public sealed class TotalFileSystemService2 : ITotalFileSystemService
     /// </summary>
     private long RegisterSearch(IEnumerator<NetFileSystemInfo> enumerator)
     {
-        var flag = false;
+        var added = false;
         long handle = 0;
-        while (!flag)
+        while (!added)
         {
             handle = Interlocked.Increment(ref lastSearchHandle);
-            flag = handle != 2 && handle != 18 && searches.TryAdd(handle, enumerator); // 2 and 18 answer a failed search
+            added = handle != 2 && handle != 18 && searches.TryAdd(handle, enumerator); // 2 and 18 answer a failed search
         }
 
-        var num = handle;
-        return num;
+        return handle;
     }
 
     public bool NetFsFindNext(long searchHandle, ref NET_WIN32_FIND_DATAW findData, uint context)
     {
-        IEnumerator<NetFileSystemInfo> value;
+        IEnumerator<NetFileSystemInfo> enumerator;
         var result = false;
-        if (searches.TryGetValue(searchHandle, out value) && value.MoveNext())
+        if (searches.TryGetValue(searchHandle, out enumerator) && enumerator.MoveNext())
         {
-            findData = (NET_WIN32_FIND_DATAW) value.Current;
+            findData = (NET_WIN32_FIND_DATAW) enumerator.Current;
             result = true;
         }
 
@@ -122,8 +121,7 @@ public sealed class TotalFileSystemService2 : ITotalFileSystemService
             Interlocked.Decrement(ref lastSearchHandle);
         }
 
-        var num = 0;
-        return num;
+        return 0;
     }
 
     public bool NetFsMkDir(string path, uint context)
@@ -145,8 +143,7 @@ public sealed class TotalFileSystemService2 : ITotalFileSystemService
     {
         try
         {
-            var flag = fileUtility.FileExists(localName);
-            if (!flag)
+            if (!fileUtility.FileExists(localName))
             {
                 return 2;
             }
@@ -154,22 +151,18 @@ public sealed class TotalFileSystemService2 : ITotalFileSystemService
             var fileExistence = FsService.Exists(remoteName);
             var fileMode = FileMode.CreateNew;
             var fileExistenceHint = FileExistenceHint.None;
-            bool flag2;
-            if (FlagExtensions.HasFlag(copyFlags, 1) || FlagExtensions.HasFlag(copyFlags, 2))
+            if (copyFlags.HasFlag(1) || copyFlags.HasFlag(2))
             {
-                flag2 = FlagExtensions.HasFlag(copyFlags, 1);
-                if (flag2)
+                if (copyFlags.HasFlag(1))
                 {
                     fileMode = FileMode.Create;
-                    flag2 = FlagExtensions.HasFlag(copyFlags, 8);
-                    if (flag2)
+                    if (copyFlags.HasFlag(8))
                     {
                         fileExistenceHint = FileExistenceHint.ExistsSameCase;
                     }
                     else
                     {
-                        flag2 = FlagExtensions.HasFlag(copyFlags, 16);
-                        if (flag2)
+                        if (copyFlags.HasFlag(16))
                         {
                             fileExistenceHint = FileExistenceHint.ExistsDifferentCase;
                         }
@@ -177,11 +170,9 @@ public sealed class TotalFileSystemService2 : ITotalFileSystemService
                 }
                 else
                 {
-                    flag2 = FlagExtensions.HasFlag(copyFlags, 2);
-                    if (flag2)
+                    if (copyFlags.HasFlag(2))
                     {
-                        flag2 = fileExistence != FileExistence.ExistsSupportsResume;
-                        if (flag2)
+                        if (fileExistence != FileExistence.ExistsSupportsResume)
                         {
                             return 6;
                         }
@@ -192,21 +183,18 @@ public sealed class TotalFileSystemService2 : ITotalFileSystemService
             }
             else
             {
-                flag2 = fileExistence == FileExistence.Exists;
-                if (flag2)
+                if (fileExistence == FileExistence.Exists)
                 {
                     return 1;
                 }
 
-                flag2 = fileExistence == FileExistence.ExistsSupportsResume;
-                if (flag2)
+                if (fileExistence == FileExistence.ExistsSupportsResume)
                 {
                     return 7;
                 }
             }
 
-            flag2 = OnProgress(localName, remoteName, 0);
-            if (flag2)
+            if (OnProgress(localName, remoteName, 0))
             {
                 return 5;
             }
@@ -222,8 +210,7 @@ public sealed class TotalFileSystemService2 : ITotalFileSystemService
                 return 5;
             }
 
-            var flag3 = FlagExtensions.HasFlag(copyFlags, 4) && fileOperationResult == FileOperationResult.Ok;
-            if (flag3)
+            if (copyFlags.HasFlag(4) && fileOperationResult == FileOperationResult.Ok)
             {
                 fileUtility.RemoveFile(localName);
             }
@@ -241,28 +228,23 @@ public sealed class TotalFileSystemService2 : ITotalFileSystemService
         try
         {
             var fileExistence = FsService.Exists(remoteName);
-            var flag = fileExistence == FileExistence.NotExists;
-            if (flag)
+            if (fileExistence == FileExistence.NotExists)
             {
                 return 2;
             }
 
             var fileMode = FileMode.CreateNew;
-            bool flag3;
-            if (FlagExtensions.HasFlag(copyFlags, 1) || FlagExtensions.HasFlag(copyFlags, 2))
+            if (copyFlags.HasFlag(1) || copyFlags.HasFlag(2))
             {
-                var flag2 = FlagExtensions.HasFlag(copyFlags, 1);
-                if (flag2)
+                if (copyFlags.HasFlag(1))
                 {
                     fileMode = FileMode.Create;
                 }
                 else
                 {
-                    flag2 = FlagExtensions.HasFlag(copyFlags, 2);
-                    if (flag2)
+                    if (copyFlags.HasFlag(2))
                     {
-                        flag3 = fileExistence != FileExistence.Exists && fileExistence != FileExistence.ExistsSupportsResume;
-                        if (flag3)
+                        if (fileExistence != FileExistence.Exists && fileExistence != FileExistence.ExistsSupportsResume)
                         {
                             return 6;
                         }
@@ -273,30 +255,26 @@ public sealed class TotalFileSystemService2 : ITotalFileSystemService
             }
             else
             {
-                flag3 = fileUtility.FileExists(localName);
-                if (flag3)
+                if (fileUtility.FileExists(localName))
                 {
-                    flag3 = fileExistence == FileExistence.Exists;
-                    if (flag3)
+                    if (fileExistence == FileExistence.Exists)
                     {
                         return 1;
                     }
 
-                    flag3 = fileExistence == FileExistence.ExistsSupportsResume;
-                    if (flag3)
+                    if (fileExistence == FileExistence.ExistsSupportsResume)
                     {
                         return 7;
                     }
                 }
             }
 
-            var flag4 = OnProgress(remoteName, localName, 0);
-            if (flag4)
+            if (OnProgress(remoteName, localName, 0))
             {
                 return 5;
             }
 
-            var fileOperationResult = FsService.GetFile(remoteName, localName, fileMode, (NetRemoteFileSystemInfo) remoteInfo, FlagExtensions.HasFlag(copyFlags, 4));
+            var fileOperationResult = FsService.GetFile(remoteName, localName, fileMode, (NetRemoteFileSystemInfo) remoteInfo, copyFlags.HasFlag(4));
             if (OnProgress(remoteName, localName, 100))
             {
                 fileOperationResult = FileOperationResult.UserAbort;
@@ -315,19 +293,15 @@ public sealed class TotalFileSystemService2 : ITotalFileSystemService
         try
         {
             var fileExistence = FsService.Exists(oldName);
-            var flag = fileExistence == FileExistence.NotExists;
-            if (flag)
+            if (fileExistence == FileExistence.NotExists)
             {
                 return 2;
             }
 
             var fileMode = FileMode.CreateNew;
-            bool flag2;
             if (!overwrite)
             {
-                var fileExistence2 = FsService.Exists(newName);
-                flag2 = fileExistence2 != FileExistence.NotExists;
-                if (flag2)
+                if (FsService.Exists(newName) != FileExistence.NotExists)
                 {
                     return 1;
                 }
@@ -337,8 +311,7 @@ public sealed class TotalFileSystemService2 : ITotalFileSystemService
                 fileMode = FileMode.Create;
             }
 
-            flag2 = OnProgress(oldName, newName, 0);
-            if (flag2)
+            if (OnProgress(oldName, newName, 0))
             {
                 return 5;
             }
@@ -368,7 +341,7 @@ public sealed class TotalFileSystemService2 : ITotalFileSystemService
 
     public bool NetFsDisconnect(string disconnectRoot, uint context)
     {
-        ((IDisposable) FsService).Dispose();
+        FsService.Dispose();
         return true;
     }
 
@@ -462,27 +435,24 @@ public sealed class TotalFileSystemService2 : ITotalFileSystemService
 
     private bool OnRequest(RequestType requestType, string title, string text, ref string returnedText, int maxLength)
     {
-        var flag = false;
-        var threadData = (uint) CallContext.LogicalGetData(Strings.DecodedText);
-        RequestTarget(pluginNumber, threadData, (int) requestType, title, text, ref returnedText, maxLength, ref flag);
-        var result = flag;
+        var result = false;
+        var operationId = (uint) CallContext.LogicalGetData(Strings.DecodedText);
+        RequestTarget(pluginNumber, operationId, (int) requestType, title, text, ref returnedText, maxLength, ref result);
         return result;
     }
 
     private bool OnProgress(string sourceName, string targetName, int percentDone)
     {
-        var num = 0;
-        var threadData = (uint) CallContext.LogicalGetData(Strings.DecodedText);
-        ProgressTarget(pluginNumber, threadData, sourceName, targetName, percentDone, ref num);
-        var flag = num == 1;
-        var result = flag;
-        return result;
+        var result = 0;
+        var operationId = (uint) CallContext.LogicalGetData(Strings.DecodedText);
+        ProgressTarget(pluginNumber, operationId, sourceName, targetName, percentDone, ref result);
+        return result == 1;
     }
 
     private void OnLogMessage(LogMessageType messageType, string message)
     {
-        var threadData = (uint) CallContext.LogicalGetData(Strings.DecodedText);
-        LogTarget(pluginNumber, threadData, (int) messageType, message);
+        var operationId = (uint) CallContext.LogicalGetData(Strings.DecodedText);
+        LogTarget(pluginNumber, operationId, (int) messageType, message);
     }
 }
 
@@ -503,9 +473,7 @@ public class SingleInstanceGuard
 
     ~SingleInstanceGuard()
     {
-        var num = Interlocked.Decrement(ref instanceCount);
-        var num2 = num;
-        if (num2 != 0)
+        if (Interlocked.Decrement(ref instanceCount) != 0)
         {
             return;
         }
@@ -518,9 +486,7 @@ internal static class FlagExtensions
 {
     internal static bool HasFlag(this int value, int flag)
     {
-        var flag2 = (value & flag) == flag;
-        var result = flag2;
-        return result;
+        return (value & flag) == flag;
     }
 }
 
@@ -528,8 +494,7 @@ internal sealed class FileUtility : IFileUtility
 {
     public bool FileExists(string path)
     {
-        bool result = File.Exists(path);
-        return result;
+        return File.Exists(path);
     }
 
     public void RemoveFile(string path)

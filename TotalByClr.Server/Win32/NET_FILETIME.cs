@@ -28,8 +28,7 @@ namespace TotalByClr.Server.Win32
         public static implicit operator DateTime(NET_FILETIME fileTime)
         {
             long intFileTime = ((long)fileTime.dwHighDateTime << 32) | fileTime.dwLowDateTime;
-            DateTime time = DateTime.FromFileTime(intFileTime);
-            return time;
+            return DateTime.FromFileTime(intFileTime);
         }
         public uint dwLowDateTime;
         public uint dwHighDateTime;
